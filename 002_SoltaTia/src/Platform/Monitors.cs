@@ -17,5 +17,6 @@ public sealed class InputEvent
     [System.Text.Json.Serialization.JsonPropertyName("d")] public bool D { get; set; }
     [System.Text.Json.Serialization.JsonPropertyName("dx")] public int Dx { get; set; }
     [System.Text.Json.Serialization.JsonPropertyName("dy")] public int Dy { get; set; }
-    [System.Text.Json.Serialization.JsonPropertyName("c")] public string? C { get; set; } // fizikai billentyűnév (k:"key": A, W, LeftCtrl…)
+    [System.Text.Json.Serialization.JsonPropertyName("c")] public string? C { get; set; } // fizikai billentyűnév (k:"key": A, W, ControlLeft…)
+    [System.Text.Json.Serialization.JsonPropertyName("text")] public string? Text { get; set; }
 }

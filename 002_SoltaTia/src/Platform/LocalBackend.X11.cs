@@ -1,0 +1,131 @@
+using System.Runtime.InteropServices;
+using SkiaSharp;
+
+namespace SoltaTia.Platform;
+
+public sealed partial class LocalBackend
+{
+    /// <summary>Linux/X11: kök pencerenin görüntüsü (XGetImage), imleç (XQueryPointer) ve XTest ile girdi.
+    /// Tek Display bağlantısı; yakalama ve girdi farklı thread'lerden gelebildiği için kilit altında.</summary>
+    private sealed class X11Os : IOs, IDisposable
+    {
+        private const string X = "libX11.so.6", Xt = "libXtst.so.6";
+        private readonly object _gate = new();
+        private nint _d;
+        private readonly nint _root;
+
+        public X11Os()
+        {
+            XInitThreads();
+            _d = XOpenDisplay(0);
+            if (_d == 0) throw new InvalidOperationException("X ekranına bağlanılamadı (DISPLAY)");
+            _root = XDefaultRootWindow(_d);
+        }
+
+        public string Sync() => "Default";
+
+        public List<MonitorInfo> Monitors()
+        {
+            lock (_gate)
+            {
+                var s = XDefaultScreen(_d);
+                return [new MonitorInfo(0, "Ekran 1", 0, 0, XDisplayWidth(_d, s), XDisplayHeight(_d, s), true)];
+            }
+        }
+
+        public SKBitmap Grab(MonitorInfo m)
+        {
+            lock (_gate)
+            {
+                var p = XGetImage(_d, _root, m.X, m.Y, (uint)m.Width, (uint)m.Height, nuint.MaxValue, 2 /* ZPixmap */);
+                if (p == 0) throw new InvalidOperationException("Ekran görüntüsü alınamadı");
+                try
+                {
+                    var img = Marshal.PtrToStructure<XImage>(p);
+                    // 24/32 bit derinlikte piksel bellekte B,G,R,dolgu sırasındadır
+                    if (img.Bpp != 32) throw new NotSupportedException("Yalnız 24/32 bit renk derinliği desteklenir");
+                    return Copy(img.Data, img.Width, img.Height, img.Bpl);
+                }
+                finally { XDestroyImage(p); }
+            }
+        }
+
+        public (int X, int Y, bool Visible) Cursor()
+        {
+            lock (_gate)
+            {
+                var same = XQueryPointer(_d, _root, out _, out _, out var x, out var y, out _, out _, out _);
+                return (x, y, same != 0);
+            }
+        }
+
+        public void Move(int x, int y) => Do(() => XTestFakeMotionEvent(_d, -1, x, y, 0));
+
+        public void Button(int b, bool down) => Do(() => XTestFakeButtonEvent(_d, b == 1 ? 3u : b == 2 ? 2u : 1u, down ? 1 : 0, 0));
+
+        public void Wheel(int dx, int dy) => Do(() =>
+        {
+            // X11 tekerleği düğmedir: 4 yukarı, 5 aşağı, 6 sola, 7 sağa
+            for (int i = 0; i < Math.Abs(dy); i++) Click(dy > 0 ? 4u : 5u);
+            for (int i = 0; i < Math.Abs(dx); i++) Click(dx > 0 ? 6u : 7u);
+        });
+
+        private void Click(uint b) { XTestFakeButtonEvent(_d, b, 1, 0); XTestFakeButtonEvent(_d, b, 0, 0); }
+
+        public void Key(Key k, bool down) => Do(() =>
+        {
+            var kc = XKeysymToKeycode(_d, (nuint)k.Sym);
+            if (kc != 0) XTestFakeKeyEvent(_d, kc, down ? 1 : 0, 0);
+        });
+
+        public void Text(string s) => Do(() =>
+        {
+            var shift = XKeysymToKeycode(_d, 0xFFE1);
+            foreach (var r in s.EnumerateRunes())
+            {
+                // Keysym: denetim karakterleri 0xFF00|c (Tab, BackSpace…), Latin-1 kendi kodu, diğerleri 0x01000000|kod.
+                // Klavye düzeninde olmayan karakterler atlanır.
+                var c = r.Value;
+                var sym = (nuint)(c < 0x20 ? 0xFF00 | c : c < 0x100 ? c : 0x01000000 | c);
+                var kc = XKeysymToKeycode(_d, sym);
+                if (kc == 0) continue;
+                var up = XkbKeycodeToKeysym(_d, kc, 0, 0) != sym; // ikinci düzeyde (büyük harf, !…) → Shift
+                if (up) XTestFakeKeyEvent(_d, shift, 1, 0);
+                XTestFakeKeyEvent(_d, kc, 1, 0);
+                XTestFakeKeyEvent(_d, kc, 0, 0);
+                if (up) XTestFakeKeyEvent(_d, shift, 0, 0);
+            }
+        });
+
+        /// <summary>Girdiyi kilit altında gönderir; XSync ile sunucu işleyene dek bekler.</summary>
+        private void Do(Action a)
+        {
+            lock (_gate) { a(); XSync(_d, 0); }
+        }
+
+        public void Dispose()
+        {
+            lock (_gate) { if (_d != 0) XCloseDisplay(_d); _d = 0; }
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct XImage { public int Width, Height, XOffset, Format; public nint Data; public int ByteOrder, Unit, BitOrder, Pad, Depth, Bpl, Bpp; }
+
+        [DllImport(X)] private static extern int XInitThreads();
+        [DllImport(X)] private static extern nint XOpenDisplay(nint name);
+        [DllImport(X)] private static extern int XCloseDisplay(nint d);
+        [DllImport(X)] private static extern nint XDefaultRootWindow(nint d);
+        [DllImport(X)] private static extern int XDefaultScreen(nint d);
+        [DllImport(X)] private static extern int XDisplayWidth(nint d, int screen);
+        [DllImport(X)] private static extern int XDisplayHeight(nint d, int screen);
+        [DllImport(X)] private static extern nint XGetImage(nint d, nint drawable, int x, int y, uint w, uint h, nuint planes, int format);
+        [DllImport(X)] private static extern int XDestroyImage(nint img);
+        [DllImport(X)] private static extern int XQueryPointer(nint d, nint w, out nint root, out nint child, out int rx, out int ry, out int wx, out int wy, out uint mask);
+        [DllImport(X)] private static extern byte XKeysymToKeycode(nint d, nuint sym);
+        [DllImport(X)] private static extern nuint XkbKeycodeToKeysym(nint d, byte kc, int group, int level);
+        [DllImport(X)] private static extern int XSync(nint d, int discard);
+        [DllImport(Xt)] private static extern int XTestFakeMotionEvent(nint d, int screen, int x, int y, nuint delay);
+        [DllImport(Xt)] private static extern int XTestFakeButtonEvent(nint d, uint button, int press, nuint delay);
+        [DllImport(Xt)] private static extern int XTestFakeKeyEvent(nint d, uint keycode, int press, nuint delay);
+    }
+}

@@ -1,0 +1,21 @@
+using Avalonia;
+using Avalonia.Headless;
+using Avalonia.Markup.Xaml.Styling;
+using Avalonia.Themes.Fluent;
+
+[assembly: AvaloniaTestApplication(typeof(SoltaTia.Tests.TestApp))]
+
+namespace SoltaTia.Tests;
+
+/// <summary>[AvaloniaFact] testleri için başsız uygulama: Fluent + ortak tema, avares yükleyicisi açık.</summary>
+public sealed class TestApp : Application
+{
+    public override void Initialize()
+    {
+        Styles.Add(new FluentTheme());
+        Styles.Add(new StyleInclude(new Uri("avares://SoltaTia-Setup/")) { Source = new Uri("avares://SoltaTia-Setup/Theme.axaml") });
+    }
+
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<TestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
