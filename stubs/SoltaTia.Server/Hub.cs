@@ -58,7 +58,7 @@ sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
                 else if (JsonNode.Parse(data) is JsonObject m) await OnMessageAsync(me, m);
             }
         }
-        catch (Exception e) when (e is WebSocketException or JsonException) { }
+        catch (Exception e) when (e is WebSocketException or JsonException or InvalidOperationException) { }   // dropped, or a malformed message
         List<Session> gone;
         lock (_lock)
         {

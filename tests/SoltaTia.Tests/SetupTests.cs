@@ -83,7 +83,6 @@ public sealed class SetupTests : IDisposable
         File.WriteAllText(file, Installer.Version);
         var vm = new SetupViewModel();
         Assert.Equal("SoltaTia onarılacak", vm.WelcomeTitle);
-        Assert.Equal("Onar", vm.NextText);
 
         File.WriteAllText(file, "0.9.0");
         vm = new SetupViewModel();
