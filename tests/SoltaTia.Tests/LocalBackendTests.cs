@@ -1,4 +1,3 @@
-using System.Buffers.Binary;
 using System.Runtime.InteropServices;
 using Avalonia.Input;
 using SkiaSharp;
@@ -7,11 +6,16 @@ using Xunit;
 
 namespace SoltaTia.Tests;
 
-/// <summary>LocalBackend on X11 (xvfb-run): the frame packet ViewerSession.OnBinary reads, and XTest input seen by a second connection.</summary>
+/// <summary>LocalBackend on X11 (xvfb-run): frame packets as ViewerSession.OnBinary reads them; input seen by a second connection.</summary>
 public sealed class LocalBackendTests : IDisposable
 {
     private const string X = "libX11.so.6";
-    private readonly nint _d = XOpenDisplay(0);
+    // Never closed, and retried: Xvfb often drops a connection opened right after another client closes.
+    private static readonly nint _d = Open(), _root = XDefaultRootWindow(_d);
+    private static nint Open()
+    {
+        for (int i = 0; ; i++) { var d = XOpenDisplay(0); if (d != 0 || i == 4) return d; Thread.Sleep(50); }
+    }
     private readonly LocalBackend _b = new(ownsInput: false);
     private readonly MonitorInfo _m;
     private nint _win;
@@ -20,14 +24,14 @@ public sealed class LocalBackendTests : IDisposable
 
     public void Dispose()
     {
-        if (_win != 0) XDestroyWindow(_d, _win);
-        XCloseDisplay(_d);
         _b.Dispose();
+        if (_win != 0) XDestroyWindow(_d, _win);
+        XSync(_d, 0);
     }
 
     private void Window(int x, int y, int w, int h, uint rgb, nint events = 0)
     {
-        _win = XCreateSimpleWindow(_d, XDefaultRootWindow(_d), x, y, (uint)w, (uint)h, 0, 0, rgb);
+        _win = XCreateSimpleWindow(_d, _root, x, y, (uint)w, (uint)h, 0, 0, rgb);
         XSelectInput(_d, _win, events);
         XMapWindow(_d, _win);
         XSync(_d, 0);
@@ -37,12 +41,12 @@ public sealed class LocalBackendTests : IDisposable
     {
         Assert.NotNull(p);
         Assert.Equal(1, p[0]);
-        int U16(int o) => BinaryPrimitives.ReadUInt16LittleEndian(p.AsSpan(o));
+        int U16(int o) => BitConverter.ToUInt16(p, o);
         var tiles = new List<(int, int, SKBitmap)>();
         int o = 11;
         for (int i = 0; i < U16(9); i++)
         {
-            var len = (int)BinaryPrimitives.ReadUInt32LittleEndian(p.AsSpan(o + 8));
+            var len = BitConverter.ToInt32(p, o + 8);
             var bmp = SKBitmap.Decode(p[(o + 12)..(o + 12 + len)]);
             Assert.Equal((U16(o + 4), U16(o + 6)), (bmp.Width, bmp.Height));
             tiles.Add((U16(o), U16(o + 2), bmp));
@@ -58,12 +62,12 @@ public sealed class LocalBackendTests : IDisposable
     [Fact]
     public void Capture_SendsChangedTilesOnly_AllOnForce_ScaledToMaxW()
     {
-        XSetWindowBackground(_d, XDefaultRootWindow(_d), 0x2050A0);
-        XClearWindow(_d, XDefaultRootWindow(_d));
+        XSetWindowBackground(_d, _root, 0x2050A0);
+        XClearWindow(_d, _root);
         XSync(_d, 0);
         var all = (_m.Width + 127) / 128 * ((_m.Height + 127) / 128);
         var full = _b.Capture(0, 90, 0, true, 7);
-        Assert.Equal(7u, BinaryPrimitives.ReadUInt32LittleEndian(full.Packet.AsSpan(1)));
+        Assert.Equal(7u, BitConverter.ToUInt32(full.Packet!, 1));
         var (w, h, tiles) = Decode(full.Packet);
         Assert.Equal((_m.Width, _m.Height, all), (w, h, tiles.Count));
         Near(0x2050A0, tiles[^1].Bmp.GetPixel(5, 5));
@@ -81,11 +85,18 @@ public sealed class LocalBackendTests : IDisposable
         Near(0xE02010, tiles.Single(t => t.X == 128 && t.Y == 0).Bmp.GetPixel(175 - 128, 112));
     }
 
+    // Held buttons and modifiers: Button1 0x100, Button2 0x200, Button3 0x400, Shift 1.
+    private static uint State()
+    {
+        XQueryPointer(_d, _root, out _, out _, out _, out _, out _, out _, out var state);
+        return state;
+    }
+
     [Fact]
-    public void Input_MovesPointerAndPressesButtons_CursorInCapture()
+    public void Input_MovesPointerAndPressesButtons_CursorInCapture_DisposeReleasesHeld()
     {
         _b.Input(new InputEvent { K = "mm", X = 32767, Y = 65535 }, 0);
-        XQueryPointer(_d, XDefaultRootWindow(_d), out _, out _, out var x, out var y, out _, out _, out _);
+        XQueryPointer(_d, _root, out _, out _, out var x, out var y, out _, out _, out _);
         Assert.Equal(((_m.Width - 1) / 2, _m.Height - 1), (x, y));
         var fr = _b.Capture(0, 50, 0, false, 1);
         Assert.Equal("Default", fr.Desktop);
@@ -96,9 +107,13 @@ public sealed class LocalBackendTests : IDisposable
             foreach (var down in new[] { true, false })
             {
                 _b.Input(new InputEvent { K = "mb", X = 100, Y = 100, B = b, D = down }, 0);
-                XQueryPointer(_d, XDefaultRootWindow(_d), out _, out _, out _, out _, out _, out _, out var state);
-                Assert.Equal(down, (state & mask) != 0);
+                Assert.Equal(down ? mask : 0, State());
             }
+        _b.Input(new InputEvent { K = "mb", X = 100, Y = 100, B = 1, D = true }, 0);
+        _b.Input(new InputEvent { K = "key", C = "ShiftLeft", D = true }, 0);
+        Assert.Equal(0x401u, State());
+        _b.Dispose();
+        Assert.Equal(0u, State());
     }
 
     [Fact]
@@ -142,20 +157,19 @@ public sealed class LocalBackendTests : IDisposable
         Assert.Equal("4577", buttons);
     }
 
-    [DllImport(X)] private static extern nint XOpenDisplay(nint name);
-    [DllImport(X)] private static extern int XCloseDisplay(nint d);
-    [DllImport(X)] private static extern nint XDefaultRootWindow(nint d);
-    [DllImport(X)] private static extern int XSetWindowBackground(nint d, nint w, nuint pixel);
-    [DllImport(X)] private static extern int XClearWindow(nint d, nint w);
-    [DllImport(X)] private static extern nint XCreateSimpleWindow(nint d, nint parent, int x, int y, uint w, uint h, uint bw, nuint border, nuint bg);
-    [DllImport(X)] private static extern int XSelectInput(nint d, nint w, nint mask);
-    [DllImport(X)] private static extern int XMapWindow(nint d, nint w);
-    [DllImport(X)] private static extern int XDestroyWindow(nint d, nint w);
-    [DllImport(X)] private static extern int XSetInputFocus(nint d, nint w, int revert, nuint time);
-    [DllImport(X)] private static extern int XSync(nint d, int discard);
-    [DllImport(X)] private static extern int XPending(nint d);
-    [DllImport(X)] private static extern int XNextEvent(nint d, byte[] ev);
-    [DllImport(X)] private static extern int XLookupString(byte[] ev, byte[] buf, int len, nint sym, nint status);
-    [DllImport(X)] private static extern int XQueryKeymap(nint d, byte[] keys);
-    [DllImport(X)] private static extern int XQueryPointer(nint d, nint w, out nint root, out nint child, out int rx, out int ry, out int wx, out int wy, out uint mask);
+    [DllImport(X)] static extern nint XOpenDisplay(nint name);
+    [DllImport(X)] static extern nint XDefaultRootWindow(nint d);
+    [DllImport(X)] static extern int XSetWindowBackground(nint d, nint w, nuint pixel);
+    [DllImport(X)] static extern int XClearWindow(nint d, nint w);
+    [DllImport(X)] static extern nint XCreateSimpleWindow(nint d, nint parent, int x, int y, uint w, uint h, uint bw, nuint border, nuint bg);
+    [DllImport(X)] static extern int XSelectInput(nint d, nint w, nint mask);
+    [DllImport(X)] static extern int XMapWindow(nint d, nint w);
+    [DllImport(X)] static extern int XDestroyWindow(nint d, nint w);
+    [DllImport(X)] static extern int XSetInputFocus(nint d, nint w, int revert, nuint time);
+    [DllImport(X)] static extern int XSync(nint d, int discard);
+    [DllImport(X)] static extern int XPending(nint d);
+    [DllImport(X)] static extern int XNextEvent(nint d, byte[] ev);
+    [DllImport(X)] static extern int XLookupString(byte[] ev, byte[] buf, int len, nint sym, nint status);
+    [DllImport(X)] static extern int XQueryKeymap(nint d, byte[] keys);
+    [DllImport(X)] static extern int XQueryPointer(nint d, nint w, out nint root, out nint child, out int rx, out int ry, out int wx, out int wy, out uint mask);
 }

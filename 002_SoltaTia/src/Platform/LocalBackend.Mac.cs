@@ -92,16 +92,13 @@ public sealed partial class LocalBackend
         public void Text(string s)
         {
             foreach (var r in s.EnumerateRunes())
-            {
-                var u = new char[2];
-                var n = r.EncodeToUtf16(u);
                 foreach (var down in new[] { true, false })
                 {
                     var ev = CGEventCreateKeyboardEvent(0, 0, down);
-                    CGEventKeyboardSetUnicodeString(ev, (nuint)n, u);
+                    var u = r.ToString().ToCharArray();
+                    CGEventKeyboardSetUnicodeString(ev, (nuint)u.Length, u);
                     Post(ev, 0);
                 }
-            }
         }
 
         private static void Post(nint ev, ulong flags)
@@ -114,26 +111,26 @@ public sealed partial class LocalBackend
         private readonly record struct CGPoint(double X, double Y);
         private readonly record struct CGRect(double X, double Y, double W, double H);
 
-        [DllImport(CG)] private static extern int CGGetActiveDisplayList(uint max, uint[] ids, out uint count);
-        [DllImport(CG)] private static extern uint CGMainDisplayID();
-        [DllImport(CG)] private static extern CGRect CGDisplayBounds(uint id);
-        [DllImport(CG)] private static extern nint CGDisplayCreateImage(uint id);
-        [DllImport(CG)] private static extern nint CGImageGetDataProvider(nint img);
-        [DllImport(CG)] private static extern nuint CGImageGetWidth(nint img);
-        [DllImport(CG)] private static extern nuint CGImageGetHeight(nint img);
-        [DllImport(CG)] private static extern nuint CGImageGetBytesPerRow(nint img);
-        [DllImport(CG)] private static extern nint CGDataProviderCopyData(nint provider);
-        [DllImport(CG)] private static extern int CGCursorIsVisible();
-        [DllImport(CG)] private static extern nint CGEventCreate(nint source);
-        [DllImport(CG)] private static extern CGPoint CGEventGetLocation(nint ev);
-        [DllImport(CG)] private static extern nint CGEventCreateMouseEvent(nint source, int type, CGPoint pos, uint button);
-        [DllImport(CG)] private static extern nint CGEventCreateScrollWheelEvent2(nint source, uint units, uint count, int w1, int w2, int w3);
-        [DllImport(CG)] private static extern nint CGEventCreateKeyboardEvent(nint source, ushort key, [MarshalAs(UnmanagedType.U1)] bool down);
-        [DllImport(CG)] private static extern void CGEventKeyboardSetUnicodeString(nint ev, nuint len, char[] chars);
-        [DllImport(CG)] private static extern void CGEventSetIntegerValueField(nint ev, uint field, long value);
-        [DllImport(CG)] private static extern void CGEventSetFlags(nint ev, ulong flags);
-        [DllImport(CG)] private static extern void CGEventPost(uint tap, nint ev);
-        [DllImport(CF)] private static extern nint CFDataGetBytePtr(nint data);
-        [DllImport(CF)] private static extern void CFRelease(nint obj);
+        [DllImport(CG)] static extern int CGGetActiveDisplayList(uint max, uint[] ids, out uint count);
+        [DllImport(CG)] static extern uint CGMainDisplayID();
+        [DllImport(CG)] static extern CGRect CGDisplayBounds(uint id);
+        [DllImport(CG)] static extern nint CGDisplayCreateImage(uint id);
+        [DllImport(CG)] static extern nint CGImageGetDataProvider(nint img);
+        [DllImport(CG)] static extern nuint CGImageGetWidth(nint img);
+        [DllImport(CG)] static extern nuint CGImageGetHeight(nint img);
+        [DllImport(CG)] static extern nuint CGImageGetBytesPerRow(nint img);
+        [DllImport(CG)] static extern nint CGDataProviderCopyData(nint provider);
+        [DllImport(CG)] static extern int CGCursorIsVisible();
+        [DllImport(CG)] static extern nint CGEventCreate(nint source);
+        [DllImport(CG)] static extern CGPoint CGEventGetLocation(nint ev);
+        [DllImport(CG)] static extern nint CGEventCreateMouseEvent(nint source, int type, CGPoint pos, uint button);
+        [DllImport(CG)] static extern nint CGEventCreateScrollWheelEvent2(nint source, uint units, uint count, int w1, int w2, int w3);
+        [DllImport(CG)] static extern nint CGEventCreateKeyboardEvent(nint source, ushort key, [MarshalAs(UnmanagedType.U1)] bool down);
+        [DllImport(CG, CharSet = CharSet.Unicode)] static extern void CGEventKeyboardSetUnicodeString(nint ev, nuint len, char[] chars);
+        [DllImport(CG)] static extern void CGEventSetIntegerValueField(nint ev, uint field, long value);
+        [DllImport(CG)] static extern void CGEventSetFlags(nint ev, ulong flags);
+        [DllImport(CG)] static extern void CGEventPost(uint tap, nint ev);
+        [DllImport(CF)] static extern nint CFDataGetBytePtr(nint data);
+        [DllImport(CF)] static extern void CFRelease(nint obj);
     }
 }

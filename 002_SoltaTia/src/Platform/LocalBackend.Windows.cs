@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 using System.Runtime.Versioning;
 using System.Text;
 using SkiaSharp;
-using SoltaTia.Platform.Windows;
 using static SoltaTia.Platform.Windows.Win32;
 
 namespace SoltaTia.Platform;
@@ -30,7 +29,7 @@ public sealed partial class LocalBackend
             // Kullanıcı süreci yalnız güvenli masaüstünü (oturum açma / UAC) açamaz
             if (h == IntPtr.Zero) return "Winlogon";
             var sb = new StringBuilder(256);
-            GetUserObjectInformation(h, UOI_NAME, sb, sb.Capacity * 2, out _);
+            GetUserObjectInformation(h, 2 /* UOI_NAME */, sb, sb.Capacity * 2, out _);
             var name = sb.ToString();
             // Thread'in kullandığı masaüstü tanıtıcısı, thread başka masaüstüne geçene dek kapatılamaz
             if (_owns && name != _deskName && SetThreadDesktop(h))
@@ -84,19 +83,14 @@ public sealed partial class LocalBackend
 
         public void Move(int x, int y)
         {
-            // Mutlak koordinatlar tüm sanal masaüstü üzerinde 0..65535
-            int vx = GetSystemMetrics(SM_XVIRTUALSCREEN), vy = GetSystemMetrics(SM_YVIRTUALSCREEN);
-            int vw = GetSystemMetrics(SM_CXVIRTUALSCREEN), vh = GetSystemMetrics(SM_CYVIRTUALSCREEN);
-            Mouse((int)((x - vx) * 65535L / Math.Max(1, vw - 1)), (int)((y - vy) * 65535L / Math.Max(1, vh - 1)), 0,
-                MOUSEEVENTF_MOVE | MOUSEEVENTF_ABSOLUTE | MOUSEEVENTF_VIRTUALDESK);
+            // Mutlak koordinatlar sanal masaüstünün (SM_X/Y/CX/CYVIRTUALSCREEN) 0..65535'i; yukarı yuvarlama, Windows'un geri
+            // çevirdiği pikseli tutturur
+            static int Norm(int v, int o, int size) => (int)Math.Min(65535, ((v - o) * 65536L + size - 1) / Math.Max(1, size));
+            Mouse(Norm(x, GetSystemMetrics(76), GetSystemMetrics(78)), Norm(y, GetSystemMetrics(77), GetSystemMetrics(79)), 0, MOUSEEVENTF_ABSMOVE);
         }
 
-        public void Button(int b, bool down) => Mouse(0, 0, 0, b switch
-        {
-            1 => down ? MOUSEEVENTF_RIGHTDOWN : MOUSEEVENTF_RIGHTUP,
-            2 => down ? MOUSEEVENTF_MIDDLEDOWN : MOUSEEVENTF_MIDDLEUP,
-            _ => down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP,
-        });
+        // LEFTDOWN 0x2, RIGHTDOWN 0x8, MIDDLEDOWN 0x20; her UP bayrağı DOWN'un iki katı
+        public void Button(int b, bool down) => Mouse(0, 0, 0, (b == 1 ? 0x8u : b == 2 ? 0x20u : 0x2u) << (down ? 0 : 1));
 
         public void Wheel(int dx, int dy)
         {
@@ -112,10 +106,10 @@ public sealed partial class LocalBackend
             Send(s.SelectMany(c => new[] { Kbd(c, KEYEVENTF_UNICODE), Kbd(c, KEYEVENTF_UNICODE | KEYEVENTF_KEYUP) }).ToArray());
 
         private static void Mouse(int dx, int dy, int data, uint flags) =>
-            Send(new INPUT { type = INPUT_MOUSE, u = new INPUTUNION { mi = new MOUSEINPUT { dx = dx, dy = dy, mouseData = unchecked((uint)data), dwFlags = flags } } });
+            Send(new INPUT { type = 0 /* MOUSE */, u = new INPUTUNION { mi = new MOUSEINPUT { dx = dx, dy = dy, mouseData = unchecked((uint)data), dwFlags = flags } } });
 
         private static INPUT Kbd(ushort scan, uint flags) =>
-            new() { type = INPUT_KEYBOARD, u = new INPUTUNION { ki = new KEYBDINPUT { wScan = scan, dwFlags = flags } } };
+            new() { type = 1 /* KEYBOARD */, u = new INPUTUNION { ki = new KEYBDINPUT { wScan = scan, dwFlags = flags } } };
 
         private static void Send(params INPUT[] inputs) => SendInput((uint)inputs.Length, inputs, Marshal.SizeOf<INPUT>());
     }

@@ -6,20 +6,24 @@ namespace SoltaTia.Platform;
 public sealed partial class LocalBackend
 {
     /// <summary>Linux/X11: kök pencerenin görüntüsü (XGetImage), imleç (XQueryPointer) ve XTest ile girdi.
-    /// Tek Display bağlantısı; yakalama ve girdi farklı thread'lerden gelebildiği için kilit altında.</summary>
-    private sealed class X11Os : IOs, IDisposable
+    /// Süreç başına tek Display bağlantısı, hiç kapatılmaz; yakalama ve girdi farklı thread'lerden gelebildiği için kilit altında.</summary>
+    private sealed class X11Os : IOs
     {
         private const string X = "libX11.so.6", Xt = "libXtst.so.6";
-        private readonly object _gate = new();
-        private nint _d;
-        private readonly nint _root;
+        private static readonly object _gate = new();
+        private static nint _d, _root;
 
         public X11Os()
         {
-            XInitThreads();
-            _d = XOpenDisplay(0);
-            if (_d == 0) throw new InvalidOperationException("X ekranına bağlanılamadı (DISPLAY)");
-            _root = XDefaultRootWindow(_d);
+            lock (_gate)
+            {
+                if (_d != 0) return;
+                XInitThreads();
+                // Xvfb, başka bir istemci kapanır kapanmaz açılan bağlantıyı çoğu kez hemen düşürür: kısa aralıklarla yeniden denenir
+                for (int i = 0; i < 5 && (_d = XOpenDisplay(0)) == 0; i++) Thread.Sleep(50);
+                if (_d == 0) throw new InvalidOperationException("X ekranına bağlanılamadı (DISPLAY)");
+                _root = XDefaultRootWindow(_d);
+            }
         }
 
         public string Sync() => "Default";
@@ -70,7 +74,7 @@ public sealed partial class LocalBackend
             for (int i = 0; i < Math.Abs(dx); i++) Click(dx > 0 ? 6u : 7u);
         });
 
-        private void Click(uint b) { XTestFakeButtonEvent(_d, b, 1, 0); XTestFakeButtonEvent(_d, b, 0, 0); }
+        private static void Click(uint b) { XTestFakeButtonEvent(_d, b, 1, 0); XTestFakeButtonEvent(_d, b, 0, 0); }
 
         public void Key(Key k, bool down) => Do(() =>
         {
@@ -98,34 +102,28 @@ public sealed partial class LocalBackend
         });
 
         /// <summary>Girdiyi kilit altında gönderir; XSync ile sunucu işleyene dek bekler.</summary>
-        private void Do(Action a)
+        private static void Do(Action a)
         {
             lock (_gate) { a(); XSync(_d, 0); }
-        }
-
-        public void Dispose()
-        {
-            lock (_gate) { if (_d != 0) XCloseDisplay(_d); _d = 0; }
         }
 
         [StructLayout(LayoutKind.Sequential)]
         private struct XImage { public int Width, Height, XOffset, Format; public nint Data; public int ByteOrder, Unit, BitOrder, Pad, Depth, Bpl, Bpp; }
 
-        [DllImport(X)] private static extern int XInitThreads();
-        [DllImport(X)] private static extern nint XOpenDisplay(nint name);
-        [DllImport(X)] private static extern int XCloseDisplay(nint d);
-        [DllImport(X)] private static extern nint XDefaultRootWindow(nint d);
-        [DllImport(X)] private static extern int XDefaultScreen(nint d);
-        [DllImport(X)] private static extern int XDisplayWidth(nint d, int screen);
-        [DllImport(X)] private static extern int XDisplayHeight(nint d, int screen);
-        [DllImport(X)] private static extern nint XGetImage(nint d, nint drawable, int x, int y, uint w, uint h, nuint planes, int format);
-        [DllImport(X)] private static extern int XDestroyImage(nint img);
-        [DllImport(X)] private static extern int XQueryPointer(nint d, nint w, out nint root, out nint child, out int rx, out int ry, out int wx, out int wy, out uint mask);
-        [DllImport(X)] private static extern byte XKeysymToKeycode(nint d, nuint sym);
-        [DllImport(X)] private static extern nuint XkbKeycodeToKeysym(nint d, byte kc, int group, int level);
-        [DllImport(X)] private static extern int XSync(nint d, int discard);
-        [DllImport(Xt)] private static extern int XTestFakeMotionEvent(nint d, int screen, int x, int y, nuint delay);
-        [DllImport(Xt)] private static extern int XTestFakeButtonEvent(nint d, uint button, int press, nuint delay);
-        [DllImport(Xt)] private static extern int XTestFakeKeyEvent(nint d, uint keycode, int press, nuint delay);
+        [DllImport(X)] static extern int XInitThreads();
+        [DllImport(X)] static extern nint XOpenDisplay(nint name);
+        [DllImport(X)] static extern nint XDefaultRootWindow(nint d);
+        [DllImport(X)] static extern int XDefaultScreen(nint d);
+        [DllImport(X)] static extern int XDisplayWidth(nint d, int screen);
+        [DllImport(X)] static extern int XDisplayHeight(nint d, int screen);
+        [DllImport(X)] static extern nint XGetImage(nint d, nint drawable, int x, int y, uint w, uint h, nuint planes, int format);
+        [DllImport(X)] static extern int XDestroyImage(nint img);
+        [DllImport(X)] static extern int XQueryPointer(nint d, nint w, out nint root, out nint child, out int rx, out int ry, out int wx, out int wy, out uint mask);
+        [DllImport(X)] static extern byte XKeysymToKeycode(nint d, nuint sym);
+        [DllImport(X)] static extern nuint XkbKeycodeToKeysym(nint d, byte kc, int group, int level);
+        [DllImport(X)] static extern int XSync(nint d, int discard);
+        [DllImport(Xt)] static extern int XTestFakeMotionEvent(nint d, int screen, int x, int y, nuint delay);
+        [DllImport(Xt)] static extern int XTestFakeButtonEvent(nint d, uint button, int press, nuint delay);
+        [DllImport(Xt)] static extern int XTestFakeKeyEvent(nint d, uint keycode, int press, nuint delay);
     }
 }

@@ -3,10 +3,8 @@ using SkiaSharp;
 
 namespace SoltaTia.Platform;
 
-/// <summary>
-/// Bu makinenin ekranı ve girdisi: monitörler, değişen karoların JPEG paketi ve uzaktan gelen fare/klavye.
-/// İşletim sistemine özgü kısım <see cref="IOs"/> (X11, Windows GDI/SendInput, macOS CoreGraphics).
-/// </summary>
+/// <summary>Bu makinenin ekranı ve girdisi: monitörler, değişen karoların JPEG paketi, uzaktan gelen fare/klavye.
+/// İşletim sistemine özgü kısım <see cref="IOs"/>: X11, Windows (GDI, SendInput), macOS (CoreGraphics).</summary>
 public sealed partial class LocalBackend : IDisposable
 {
     private const int Tile = 128;
@@ -14,6 +12,8 @@ public sealed partial class LocalBackend : IDisposable
     private readonly object _frameGate = new();
     private byte[]? _prev;
     private int _pw, _ph, _wx, _wy;
+    private readonly HashSet<string> _keys = [];
+    private readonly HashSet<int> _buttons = [];
 
     public LocalBackend(bool ownsInput) =>
         _os = OperatingSystem.IsWindows() ? new WinOs(ownsInput) : OperatingSystem.IsMacOS() ? new MacOs() : new X11Os();
@@ -98,7 +98,10 @@ public sealed partial class LocalBackend : IDisposable
         switch (e.K)
         {
             case "mm": Move(e, monitor); break;
-            case "mb": Move(e, monitor); _os.Button(e.B, e.D); break;
+            case "mb":
+                Move(e, monitor); _os.Button(e.B, e.D);
+                _ = e.D ? _buttons.Add(e.B) : _buttons.Remove(e.B);
+                break;
             case "wh":
                 // 120 = bir çentik; kalan bir sonraki olaya aktarılır (hassas dokunmatik yüzeyler)
                 _wx += e.Dx; _wy += e.Dy;
@@ -106,7 +109,9 @@ public sealed partial class LocalBackend : IDisposable
                 _wx %= 120; _wy %= 120;
                 break;
             case "key":
-                if (e.C != null && Keys.TryGetValue(e.C, out var k)) _os.Key(k, e.D);
+                if (e.C == null || !Keys.TryGetValue(e.C, out var k)) break;
+                _os.Key(k, e.D);
+                _ = e.D ? _keys.Add(e.C) : _keys.Remove(e.C);
                 break;
             case "txt":
                 var lines = (e.Text ?? "").Replace("\r", "").Split('\n');
@@ -126,7 +131,16 @@ public sealed partial class LocalBackend : IDisposable
                  m.Y + (int)(Math.Clamp(e.Y, 0, 65535) * (long)(m.Height - 1) / 65535));
     }
 
-    public void Dispose() => (_os as IDisposable)?.Dispose();
+    /// <summary>Uzaktan basılı kalan tuş ve düğmeleri bırakır: bağlantı koparsa bırakma olayı hiç gelmez.
+    /// Girdiyle aynı anda çağrılmamalı (oturum, girdi thread'i durduktan sonra çağırır).</summary>
+    public void Dispose()
+    {
+        _os.Sync();
+        foreach (var c in _keys) _os.Key(Keys[c], false);
+        foreach (var b in _buttons) _os.Button(b, false);
+        _keys.Clear();
+        _buttons.Clear();
+    }
 
     /// <summary>BGRA satırlarını (stride) kendi bitmap'ine kopyalar.</summary>
     private static SKBitmap Copy(nint px, int w, int h, int stride)
@@ -164,22 +178,17 @@ public sealed partial class LocalBackend : IDisposable
         """.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Chunk(4)
         .ToDictionary(f => f[0], f => new Key(Convert.ToInt32(f[1], 16), Convert.ToInt32(f[2], 16), Convert.ToInt32(f[3], 16)));
 
-    /// <summary>İşletim sistemine özgü yakalama ve girdi.</summary>
+    /// <summary>İşletim sistemine özgü yakalama ve girdi. Koordinatlar monitör dikdörtgenleriyle aynı uzayda.</summary>
     private interface IOs
     {
-        /// <summary>Girdi masaüstünü izler (Windows, ownsInput) ve adını verir ("Default").</summary>
-        string Sync();
+        string Sync(); // girdi masaüstünü izler (Windows, ownsInput) ve adını verir
         List<MonitorInfo> Monitors();
         SKBitmap Grab(MonitorInfo m);
-        /// <summary>İmleç, monitör dikdörtgenleriyle aynı koordinatlarda.</summary>
         (int X, int Y, bool Visible) Cursor();
         void Move(int x, int y);
-        /// <summary>b: 0 sol, 1 sağ, 2 orta.</summary>
-        void Button(int b, bool down);
-        /// <summary>Çentik sayısı; pozitif dy yukarı, pozitif dx sola (Avalonia Delta).</summary>
-        void Wheel(int dx, int dy);
+        void Button(int b, bool down); // 0 sol, 1 sağ, 2 orta
+        void Wheel(int dx, int dy);    // çentik; pozitif dy yukarı, pozitif dx sola (Avalonia Delta)
         void Key(Key k, bool down);
-        /// <summary>Satır sonu içermeyen metni yazar.</summary>
-        void Text(string s);
+        void Text(string s);           // satır sonu içermez
     }
 }

@@ -8,7 +8,7 @@ namespace SoltaTia.Views
         /// <summary>
         /// Factory builds a fresh WrapPanel per use, so items flow left to right and wrap.
         /// </summary>
-        internal static readonly ITemplate<Panel?> ItemsWrapPanelTemplate =
+        public static readonly ITemplate<Panel?> ItemsWrapPanelTemplate =
             new FuncTemplate<Panel?>(() => new WrapPanel());
     }
 }
