@@ -25,7 +25,7 @@ public static class Autostart
             var file = OperatingSystem.IsMacOS()
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library/LaunchAgents/com.soltatia.client.plist")
                 : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "autostart/soltatia.desktop");
-            if (!on) { File.Delete(file); return; }
+            if (!on) { if (File.Exists(file)) File.Delete(file); return; }
             Directory.CreateDirectory(Path.GetDirectoryName(file)!);
             File.WriteAllText(file, OperatingSystem.IsMacOS()
                 ? "<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<plist version=\"1.0\"><dict><key>Label</key><string>com.soltatia.client</string>" +

@@ -52,7 +52,7 @@ public partial class SessionWindow : Window
         FitBtn.Click += delegate {
             _fit = !_fit;
             Screen.SetFit(_fit);
-            Scroller.HorizontalScrollBarVisibility =
+            Scroller.HorizontalScrollBarVisibility = Scroller.VerticalScrollBarVisibility =
                 _fit ? ScrollBarVisibility.Disabled : ScrollBarVisibility.Auto;
         };
         CursorBtn.Click += delegate {
@@ -88,8 +88,7 @@ public partial class SessionWindow : Window
         ElevSendBtn.Click += delegate { SendElevation(); };
         ElevPass.KeyDown += (_, e) => { if (e.Key == Key.Enter) SendElevation(); };
 
-        // Both scroll bars start disabled to match fit mode; the fit toggle only changes the
-        // horizontal one.
+        // Both scroll bars start disabled to match fit mode; the fit toggle switches both.
         Scroller.HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled;
         Scroller.VerticalScrollBarVisibility = ScrollBarVisibility.Disabled;
 
@@ -108,7 +107,8 @@ public partial class SessionWindow : Window
         _toastTimer.Tick += (_, _) => { Toast.IsVisible = false; _toastTimer.Stop(); };
         _statTimer.Tick += (_, _) => UpdateStats();
 
-        KeyDown += (_, e) => { if (e.Key == Key.F11) { ToggleFull(); e.Handled = true; } };
+        // Tunnel: F11 is taken before RemoteScreen sends every key to the remote side.
+        AddHandler(KeyDownEvent, (_, e) => { if (e.Key == Key.F11) { ToggleFull(); e.Handled = true; } }, RoutingStrategies.Tunnel);
         // On close, timers are stopped and held keys are released before the session is closed.
         Closed += (_, _) => { _clipTimer.Stop(); _statTimer.Stop(); Screen.ReleaseKeys(); _s.Close(); };
         Activated += (_, _) => { if (_s.State == ViewerState.Active) Screen.Focus(); };
@@ -124,6 +124,7 @@ public partial class SessionWindow : Window
     private void Attach(ViewerSession s)
     {
         _s = s;
+        _lastBytes = 0;
         Screen.Attach(s);
         s.StateChanged += UpdateState;
         s.InfoChanged += UpdateInfo;
