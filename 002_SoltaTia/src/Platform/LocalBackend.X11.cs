@@ -88,11 +88,10 @@ public sealed partial class LocalBackend
             foreach (var r in s.EnumerateRunes())
             {
                 // Keysym: denetim karakterleri 0xFF00|c (Tab, BackSpace…), Latin-1 kendi kodu, diğerleri 0x01000000|kod.
-                // Klavye düzeninde olmayan karakterler atlanır.
                 var c = r.Value;
                 var sym = (nuint)(c < 0x20 ? 0xFF00 | c : c < 0x100 ? c : 0x01000000 | c);
                 var kc = XKeysymToKeycode(_d, sym);
-                if (kc == 0) continue;
+                if (kc == 0) { Remapped(sym); continue; }
                 var up = XkbKeycodeToKeysym(_d, kc, 0, 0) != sym; // ikinci düzeyde (büyük harf, !…) → Shift
                 if (up) XTestFakeKeyEvent(_d, shift, 1, 0);
                 XTestFakeKeyEvent(_d, kc, 1, 0);
@@ -100,6 +99,22 @@ public sealed partial class LocalBackend
                 if (up) XTestFakeKeyEvent(_d, shift, 0, 0);
             }
         });
+
+        /// <summary>Klavye düzeninde olmayan karakter (ör. ş, ğ): boş bir tuş kodu geçici olarak ona eşlenip basılır,
+        /// alıcı yeni eşlemeyi okuyana dek beklenir, sonra eşleme geri alınır.</summary>
+        private static void Remapped(nuint sym)
+        {
+            XDisplayKeycodes(_d, out _, out var max);
+            var kc = (byte)max; // en yüksek tuş kodu olağan düzenlerde boştur
+            XChangeKeyboardMapping(_d, kc, 2, [sym, sym], 1); // iki düzeyde de aynı (büyük harf Shift istemez)
+            XSync(_d, 0);
+            Thread.Sleep(30);
+            XTestFakeKeyEvent(_d, kc, 1, 0);
+            XTestFakeKeyEvent(_d, kc, 0, 0);
+            XSync(_d, 0);
+            Thread.Sleep(30);
+            XChangeKeyboardMapping(_d, kc, 2, [0, 0], 1);
+        }
 
         /// <summary>Girdiyi kilit altında gönderir; XSync ile sunucu işleyene dek bekler.</summary>
         private static void Do(Action a)
@@ -122,6 +137,8 @@ public sealed partial class LocalBackend
         [DllImport(X)] static extern byte XKeysymToKeycode(nint d, nuint sym);
         [DllImport(X)] static extern nuint XkbKeycodeToKeysym(nint d, byte kc, int group, int level);
         [DllImport(X)] static extern int XSync(nint d, int discard);
+        [DllImport(X)] static extern int XDisplayKeycodes(nint d, out int min, out int max);
+        [DllImport(X)] static extern int XChangeKeyboardMapping(nint d, int first, int perCode, nuint[] syms, int count);
         [DllImport(Xt)] static extern int XTestFakeMotionEvent(nint d, int screen, int x, int y, nuint delay);
         [DllImport(Xt)] static extern int XTestFakeButtonEvent(nint d, uint button, int press, nuint delay);
         [DllImport(Xt)] static extern int XTestFakeKeyEvent(nint d, uint keycode, int press, nuint delay);
