@@ -13,44 +13,27 @@ public sealed class ServerStubTests : IAsyncLifetime
 {
     WebApplication? _app;
     string _url = "";
-    readonly List<ClientWebSocket> _sockets = new();
+    readonly List<Peer> _peers = new();
 
     public Task InitializeAsync() => Task.CompletedTask;
     public async Task DisposeAsync()
     {
-        foreach (var s in _sockets) s.Dispose();
+        foreach (var p in _peers) p.Dispose();
         if (_app is not null) await _app.DisposeAsync();
     }
 
     async Task Start(string ringSeconds = "60")
     {
-        _app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--RingTimeoutSeconds", ringSeconds, "--Logging:LogLevel:Default", "Warning"]);
-        await _app.StartAsync();
+        _app = await TestEnv.StartServer("--RingTimeoutSeconds", ringSeconds);
         _url = _app.Urls.Single();
     }
 
-    async Task<(ClientWebSocket Ws, string Code)> Hello(string? code = null, string name = "host", string? token = null)
+    async Task<Peer> Hello(string? code = null, string name = "host", string? token = null)
     {
-        var ws = new ClientWebSocket();
-        _sockets.Add(ws);
-        await ws.ConnectAsync(new Uri(_url.Replace("http", "ws") + "/ws"), default);
-        await Send(ws, new { type = "hello", code, name, platform = "Linux", os = "Debian", version = "1", token });
-        return (ws, (string)(await Recv(ws))["code"]!);
+        var p = await Peer.Join(code, name, token, _url);
+        _peers.Add(p);
+        return p;
     }
-
-    static Task Send(ClientWebSocket ws, object msg) => ws.SendAsync(JsonSerializer.SerializeToUtf8Bytes(msg), WebSocketMessageType.Text, true, default);
-
-    static async Task<(WebSocketMessageType Type, byte[] Data)> RecvRaw(ClientWebSocket ws)
-    {
-        var buf = new byte[1 << 16];
-        using var ms = new MemoryStream();
-        using var cts = new CancellationTokenSource(5000);
-        ValueWebSocketReceiveResult r;
-        do { r = await ws.ReceiveAsync(buf.AsMemory(), cts.Token); ms.Write(buf, 0, r.Count); } while (!r.EndOfMessage);
-        return (r.MessageType, ms.ToArray());
-    }
-
-    static async Task<JsonObject> Recv(ClientWebSocket ws) => JsonNode.Parse((await RecvRaw(ws)).Data)!.AsObject();
 
     // the whole message must be exactly `expected` (property order aside)
     static void Same(object expected, JsonNode actual) =>
@@ -58,11 +41,11 @@ public sealed class ServerStubTests : IAsyncLifetime
 
     static Guid Sid(JsonObject m) => Guid.Parse((string)m["sid"]!);
 
-    static async Task<Guid> Ring(ClientWebSocket viewer, ClientWebSocket host, string hostCode)
+    static async Task<Guid> Ring(Peer viewer, Peer host)
     {
-        await Send(viewer, new { type = "connect", code = hostCode, password = "", reqId = "r1" });
-        var sid = Sid(await Recv(viewer));
-        Assert.Equal(sid, Sid(await Recv(host)));
+        await viewer.Send(new { type = "connect", code = host.Code, password = "", reqId = "r1" });
+        var sid = Sid(await viewer.Recv());
+        Assert.Equal(sid, Sid(await host.Recv()));
         return sid;
     }
 
@@ -81,78 +64,78 @@ public sealed class ServerStubTests : IAsyncLifetime
     {
         await Start();
         var token = (string)(await Login("a@b.c", "pw1", true)).Body["token"]!;
-        var (host, code) = await Hello();
-        var (viewer, viewerCode) = await Hello(name: "viewer", token: token);
-        await Send(viewer, new { type = "connect", code, password = "sifre", reqId = "r7" });
-        var ring = await Recv(viewer);
-        Same(new { type = "ringing", reqId = "r7", sid = Sid(ring), hostName = "host", platform = "Linux" }, ring);
-        Same(new { type = "incoming", sid = Sid(ring), fromCode = viewerCode, fromName = "viewer", fromEmail = "a@b.c", fromPlatform = "Linux", password = "sifre" },
-            await Recv(host));
+        var host = await Hello();
+        var viewer = await Hello(name: "viewer", token: token);
+        await viewer.Send(new { type = "connect", code = host.Code, password = "sifre", reqId = "r7" });
+        var ring = await viewer.Recv();
+        Same(new { type = "ringing", reqId = "r7", sid = Sid(ring), hostName = "host", platform = "Windows" }, ring);
+        Same(new { type = "incoming", sid = Sid(ring), fromCode = viewer.Code, fromName = "viewer", fromEmail = "a@b.c", fromPlatform = "Windows", password = "sifre" },
+            await host.Recv());
     }
 
     [Fact]
     public async Task Accepted_RelaysJsonAndBinaryBySid()
     {
         await Start();
-        var (host, code) = await Hello();
-        var (viewer, _) = await Hello();
-        var sid = await Ring(viewer, host, code);
+        var host = await Hello();
+        var viewer = await Hello();
+        var sid = await Ring(viewer, host);
         var (perms, d) = (new { input = true, clipboard = false }, new { t = "mm", x = 10, y = 20 });
-        await Send(host, new { type = "accept", sid, perms });
-        Same(new { type = "accepted", sid, hostName = "host", platform = "Linux", perms }, await Recv(viewer));
-        await Send(viewer, new { type = "relay", sid, d });
-        Same(new { type = "relay", sid, d }, await Recv(host));
-        byte[] frame = [.. sid.ToByteArray(), 1, 2, 3, 4];
-        await host.SendAsync(frame, WebSocketMessageType.Binary, true, default);
-        var (type, data) = await RecvRaw(viewer);
+        await host.Send(new { type = "accept", sid, perms });
+        Same(new { type = "accepted", sid, hostName = "host", platform = "Windows", perms }, await viewer.Recv());
+        await viewer.Send(new { type = "relay", sid, d });
+        Same(new { type = "relay", sid, d }, await host.Recv());
+        byte[] packet = [1, 2, 3, 4];
+        await host.SendBinary(sid, packet);
+        var (type, data) = await viewer.RecvRaw();
         Assert.Equal(WebSocketMessageType.Binary, type);
-        Assert.Equal(frame, data);
+        Assert.Equal(sid.ToByteArray().Concat(packet), data);
     }
 
     [Fact]
     public async Task RejectAndEnd_ReachTheOtherEnd()
     {
         await Start();
-        var (host, code) = await Hello();
-        var (viewer, _) = await Hello();
-        var sid = await Ring(viewer, host, code);
-        await Send(host, new { type = "reject", sid, reason = "badpass" });
-        Same(new { type = "end", sid, reason = "badpass" }, await Recv(viewer));
-        sid = await Ring(viewer, host, code);
-        await Send(viewer, new { type = "end", sid, reason = "closed" });
-        Same(new { type = "end", sid, reason = "closed" }, await Recv(host));
+        var host = await Hello();
+        var viewer = await Hello();
+        var sid = await Ring(viewer, host);
+        await host.Send(new { type = "reject", sid, reason = "badpass" });
+        Same(new { type = "end", sid, reason = "badpass" }, await viewer.Recv());
+        sid = await Ring(viewer, host);
+        await viewer.Send(new { type = "end", sid, reason = "closed" });
+        Same(new { type = "end", sid, reason = "closed" }, await host.Recv());
     }
 
     [Fact]
     public async Task UnknownCode_IsOffline()
     {
         await Start();
-        var (viewer, _) = await Hello();
-        await Send(viewer, new { type = "connect", code = "000000000", password = "", reqId = "r9" });
-        Same(new { type = "end", reqId = "r9", reason = "offline" }, await Recv(viewer));
+        var viewer = await Hello();
+        await viewer.Send(new { type = "connect", code = "000000000", password = "", reqId = "r9" });
+        Same(new { type = "end", reqId = "r9", reason = "offline" }, await viewer.Recv());
     }
 
     [Fact]
     public async Task DroppedClient_EndsItsSessionsOfflineAndFreesItsCode()
     {
         await Start();
-        var (host, code) = await Hello();
-        var (viewer, _) = await Hello();
-        var sid = await Ring(viewer, host, code);
-        host.Abort();
-        Same(new { type = "end", sid, reason = "offline" }, await Recv(viewer));
-        Assert.Equal(code, (await Hello(code)).Code);
+        var host = await Hello();
+        var viewer = await Hello();
+        var sid = await Ring(viewer, host);
+        host.Dispose();
+        Same(new { type = "end", sid, reason = "offline" }, await viewer.Recv());
+        Assert.Equal(host.Code, (await Hello(host.Code)).Code);
     }
 
     [Fact]
     public async Task UnansweredRing_TimesOutOnBothEnds()
     {
         await Start("0.3");
-        var (host, code) = await Hello();
-        var (viewer, _) = await Hello();
-        var sid = await Ring(viewer, host, code);
-        Same(new { type = "end", sid, reason = "timeout" }, await Recv(viewer));
-        Same(new { type = "end", sid, reason = "timeout" }, await Recv(host));
+        var host = await Hello();
+        var viewer = await Hello();
+        var sid = await Ring(viewer, host);
+        Same(new { type = "end", sid, reason = "timeout" }, await viewer.Recv());
+        Same(new { type = "end", sid, reason = "timeout" }, await host.Recv());
     }
 
     Task<(int Code, JsonObject Body)> Login(string email, string password, bool register) =>

@@ -50,11 +50,12 @@ public sealed class Peer : IDisposable
     private readonly ClientWebSocket _ws = new();
     public string Code { get; private set; } = "";
 
-    public static async Task<Peer> Join(string? code = null)
+    /// <summary>Joins the stand-in at <paramref name="url"/> (default: the client tests' one) with hello → welcome.</summary>
+    public static async Task<Peer> Join(string? code = null, string name = "Peer", string? token = null, string? url = null)
     {
         var p = new Peer();
-        await p._ws.ConnectAsync(new Uri(TestEnv.Url.Replace("http", "ws") + "/ws"), default);
-        await p.Send(new { type = "hello", code, name = "Peer", platform = "Windows", os = "Test", version = "1", token = (string?)null });
+        await p._ws.ConnectAsync(new Uri((url ?? TestEnv.Url).Replace("http", "ws") + "/ws"), default);
+        await p.Send(new { type = "hello", code, name, platform = "Windows", os = "Test", version = "1", token });
         p.Code = (string)(await p.Recv())["code"]!;
         return p;
     }
