@@ -43,6 +43,7 @@ public sealed class SignalClient
     {
         _cts?.Cancel();
         _ws?.Abort();
+        if (State == SignalState.Online) Post(() => Disconnected?.Invoke());
         Start();
     }
 
@@ -67,15 +68,15 @@ public sealed class SignalClient
                 LastError = "Sunucu bağlantıyı kapattı";
                 wait = 1;
             }
-            catch (Exception e)
+            catch (Exception e) when (!ct.IsCancellationRequested)
             {
-                if (ct.IsCancellationRequested) break;
                 LastError = "Sunucuya ulaşılamıyor";
                 Log.Write($"Sinyal bağlantısı ({_s.Server}): {e.Message}");
             }
+            catch (Exception) { /* yeniden başlatıldı: aşağıda kapanır */ }
             var wasOnline = State == SignalState.Online;
             Interlocked.CompareExchange(ref _ws, null, ws);
-            if (ct.IsCancellationRequested) { if (wasOnline) Post(() => Disconnected?.Invoke()); break; }
+            if (ct.IsCancellationRequested) break; // Restart bildirir
             SetState(SignalState.Offline);
             if (wasOnline) Post(() => Disconnected?.Invoke());
             try { await Task.Delay(TimeSpan.FromSeconds(wait), ct); } catch (OperationCanceledException) { break; }
