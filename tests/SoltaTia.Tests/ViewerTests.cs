@@ -147,6 +147,8 @@ public sealed class ViewerTests
             {
                 await Task.Delay(500);
                 v = AppCore.Connect("555666777", "host-parola");
+                // The busy UI thread lets the host's first frames arrive before "ringing" is handled: none may be lost.
+                Thread.Sleep(3000);
                 await TestEnv.Until(() => v.State != ViewerState.Connecting);
             } while (v.EndReason == "offline" && DateTime.UtcNow < until);
             Assert.Equal(ViewerState.Active, v.State);

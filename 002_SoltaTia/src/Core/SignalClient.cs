@@ -10,7 +10,7 @@ public enum SignalState { Offline, Connecting, Online }
 /// <summary>
 /// Sunucuyla tek WebSocket (&lt;Server&gt;/ws): hello/welcome ile cihaz adresi, kopunca kendiliğinden yeniden bağlanma.
 /// JSON iletileri UI iş parçacığında <see cref="Message"/> ile, ikili kareler [16 bayt sid][paket] alım
-/// iş parçacığında <see cref="Binary"/> ile dağıtılır.
+/// iş parçacığında <see cref="Binary"/> ile, sunucunun gönderdiği sırayla dağıtılır.
 /// </summary>
 public sealed class SignalClient
 {
@@ -109,7 +109,8 @@ public sealed class SignalClient
                 LastError = null;
                 SetState(SignalState.Online);
             }
-            else Post(() => Message?.Invoke(m));
+            // Sonraki kare, bu ileti (ör. ringing) UI'da işlenmeden okunmaz: bir bağlantının sırası korunur.
+            else await Dispatcher.UIThread.InvokeAsync(() => Message?.Invoke(m));
         }
     }
 
