@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using Avalonia.Input;
 using SkiaSharp;
 using SoltaTia.Platform;
 using Xunit;
@@ -117,23 +116,34 @@ public sealed class LocalBackendTests : IDisposable
     }
 
     [Fact]
-    public void Input_KeyNames_LettersDigitsModifiersMap_UnknownIgnored()
+    public void Input_KeysPressedByPosition_NotByTheHostLayoutsCharacter()
     {
-        int Held()
+        int[] Held()
         {
             var map = new byte[32];
             XQueryKeymap(_d, map);
-            return map.Sum(v => System.Numerics.BitOperations.PopCount(v));
+            return Enumerable.Range(0, 256).Where(k => (map[k / 8] >> (k % 8) & 1) != 0).ToArray();
         }
-        var names = Enum.GetNames<PhysicalKey>().Where(n => n.Length == 1 || n.StartsWith("Digit")
-            || n is "ShiftLeft" or "ShiftRight" or "ControlLeft" or "ControlRight" or "AltLeft" or "AltRight" or "MetaLeft" or "MetaRight");
-        Assert.Equal(44, names.Count());
-        foreach (var n in names.Append("NoSuchKey"))
-            foreach (var down in new[] { true, false })
+        // An AZERTY-like host: the US "Q" position (key code 24) types 'a', the "A" position (38) types 'q'.
+        XChangeKeyboardMapping(_d, 24, 2, [0x61, 0x41], 1);
+        XChangeKeyboardMapping(_d, 38, 2, [0x71, 0x51], 1);
+        XSync(_d, 0);
+        try
+        {
+            foreach (var (n, kc) in new[] { ("Q", 24), ("ShiftRight", 62), ("NoSuchKey", 0) })
             {
-                _b.Input(new InputEvent { K = "key", C = n, D = down }, 0);
-                Assert.True(Held() == (down && n != "NoSuchKey" ? 1 : 0), n);
+                _b.Input(new InputEvent { K = "key", C = n, D = true }, 0);
+                Assert.Equal(kc == 0 ? [] : [kc], Held());
+                _b.Input(new InputEvent { K = "key", C = n, D = false }, 0);
+                Assert.Empty(Held());
             }
+        }
+        finally
+        {
+            XChangeKeyboardMapping(_d, 24, 2, [0x71, 0x51], 1);
+            XChangeKeyboardMapping(_d, 38, 2, [0x61, 0x41], 1);
+            XSync(_d, 0);
+        }
     }
 
     [Fact]
@@ -171,5 +181,6 @@ public sealed class LocalBackendTests : IDisposable
     [DllImport(X)] static extern int XNextEvent(nint d, byte[] ev);
     [DllImport(X)] static extern int XLookupString(byte[] ev, byte[] buf, int len, nint sym, nint status);
     [DllImport(X)] static extern int XQueryKeymap(nint d, byte[] keys);
+    [DllImport(X)] static extern int XChangeKeyboardMapping(nint d, int first, int perCode, nuint[] syms, int count);
     [DllImport(X)] static extern int XQueryPointer(nint d, nint w, out nint root, out nint child, out int rx, out int ry, out int wx, out int wy, out uint mask);
 }

@@ -76,11 +76,8 @@ public sealed partial class LocalBackend
 
         private static void Click(uint b) { XTestFakeButtonEvent(_d, b, 1, 0); XTestFakeButtonEvent(_d, b, 0, 0); }
 
-        public void Key(Key k, bool down) => Do(() =>
-        {
-            var kc = XKeysymToKeycode(_d, (nuint)k.Sym);
-            if (kc != 0) XTestFakeKeyEvent(_d, kc, down ? 1 : 0, 0);
-        });
+        // Tuş, yerleşimden bağımsız olarak konumuyla (X tuş kodu) basılır; karakteri ana makinenin düzeni belirler.
+        public void Key(Key k, bool down) => Do(() => XTestFakeKeyEvent(_d, (uint)k.X11, down ? 1 : 0, 0));
 
         public void Text(string s) => Do(() =>
         {

@@ -152,29 +152,29 @@ public sealed partial class LocalBackend : IDisposable
         return bmp;
     }
 
-    private readonly record struct Key(int Sym, int Scan, int Mac);
+    private readonly record struct Key(int X11, int Scan, int Mac);
 
-    /// <summary>Tuş tablosu (onaltılık): Avalonia PhysicalKey adı (ABD yerleşimindeki konum), X11 keysym,
+    /// <summary>Tuş tablosu (onaltılık): Avalonia PhysicalKey adı (ABD yerleşimindeki konum), X11 tuş kodu (evdev + 8),
     /// PC set-1 tarama kodu (E0xx = genişletilmiş), macOS sanal tuş kodu.</summary>
     private static readonly Dictionary<string, Key> Keys = """
-        A 61 1E 00  B 62 30 0B  C 63 2E 08  D 64 20 02  E 65 12 0E  F 66 21 03  G 67 22 05  H 68 23 04  I 69 17 22
-        J 6A 24 26  K 6B 25 28  L 6C 26 25  M 6D 32 2E  N 6E 31 2D  O 6F 18 1F  P 70 19 23  Q 71 10 0C  R 72 13 0F
-        S 73 1F 01  T 74 14 11  U 75 16 20  V 76 2F 09  W 77 11 0D  X 78 2D 07  Y 79 15 10  Z 7A 2C 06
-        Digit1 31 02 12  Digit2 32 03 13  Digit3 33 04 14  Digit4 34 05 15  Digit5 35 06 17  Digit6 36 07 16
-        Digit7 37 08 1A  Digit8 38 09 1C  Digit9 39 0A 19  Digit0 30 0B 1D  Minus 2D 0C 1B  Equal 3D 0D 18
-        BracketLeft 5B 1A 21  BracketRight 5D 1B 1E  Backslash 5C 2B 2A  Semicolon 3B 27 29  Quote 27 28 27
-        Backquote 60 29 32  Comma 2C 33 2B  Period 2E 34 2F  Slash 2F 35 2C  IntlBackslash 3C 56 0A  Space 20 39 31
-        Enter FF0D 1C 24  Escape FF1B 01 35  Backspace FF08 0E 33  Tab FF09 0F 30  CapsLock FFE5 3A 39
-        ShiftLeft FFE1 2A 38  ShiftRight FFE2 36 3C  ControlLeft FFE3 1D 3B  ControlRight FFE4 E01D 3E
-        AltLeft FFE9 38 3A  AltRight FFEA E038 3D  MetaLeft FFEB E05B 37  MetaRight FFEC E05C 36
-        ContextMenu FF67 E05D 6E  Insert FF63 E052 72  Delete FFFF E053 75  Home FF50 E047 73  End FF57 E04F 77
-        PageUp FF55 E049 74  PageDown FF56 E051 79  ArrowUp FF52 E048 7E  ArrowDown FF54 E050 7D
-        ArrowLeft FF51 E04B 7B  ArrowRight FF53 E04D 7C  F1 FFBE 3B 7A  F2 FFBF 3C 78  F3 FFC0 3D 63  F4 FFC1 3E 76
-        F5 FFC2 3F 60  F6 FFC3 40 61  F7 FFC4 41 62  F8 FFC5 42 64  F9 FFC6 43 65  F10 FFC7 44 6D  F11 FFC8 57 67
-        F12 FFC9 58 6F  NumLock FF7F E045 47  NumPadDivide FFAF E035 4B  NumPadMultiply FFAA 37 43
-        NumPadSubtract FFAD 4A 4E  NumPadAdd FFAB 4E 45  NumPadEnter FF8D E01C 4C  NumPadDecimal FFAE 53 41
-        NumPad0 FFB0 52 52  NumPad1 FFB1 4F 53  NumPad2 FFB2 50 54  NumPad3 FFB3 51 55  NumPad4 FFB4 4B 56
-        NumPad5 FFB5 4C 57  NumPad6 FFB6 4D 58  NumPad7 FFB7 47 59  NumPad8 FFB8 48 5B  NumPad9 FFB9 49 5C
+        A 26 1E 00  B 38 30 0B  C 36 2E 08  D 28 20 02  E 1A 12 0E  F 29 21 03  G 2A 22 05  H 2B 23 04  I 1F 17 22
+        J 2C 24 26  K 2D 25 28  L 2E 26 25  M 3A 32 2E  N 39 31 2D  O 20 18 1F  P 21 19 23  Q 18 10 0C  R 1B 13 0F
+        S 27 1F 01  T 1C 14 11  U 1E 16 20  V 37 2F 09  W 19 11 0D  X 35 2D 07  Y 1D 15 10  Z 34 2C 06
+        Digit1 0A 02 12  Digit2 0B 03 13  Digit3 0C 04 14  Digit4 0D 05 15  Digit5 0E 06 17  Digit6 0F 07 16
+        Digit7 10 08 1A  Digit8 11 09 1C  Digit9 12 0A 19  Digit0 13 0B 1D  Minus 14 0C 1B  Equal 15 0D 18
+        BracketLeft 22 1A 21  BracketRight 23 1B 1E  Backslash 33 2B 2A  Semicolon 2F 27 29  Quote 30 28 27
+        Backquote 31 29 32  Comma 3B 33 2B  Period 3C 34 2F  Slash 3D 35 2C  IntlBackslash 5E 56 0A  Space 41 39 31
+        Enter 24 1C 24  Escape 09 01 35  Backspace 16 0E 33  Tab 17 0F 30  CapsLock 42 3A 39
+        ShiftLeft 32 2A 38  ShiftRight 3E 36 3C  ControlLeft 25 1D 3B  ControlRight 69 E01D 3E
+        AltLeft 40 38 3A  AltRight 6C E038 3D  MetaLeft 85 E05B 37  MetaRight 86 E05C 36
+        ContextMenu 87 E05D 6E  Insert 76 E052 72  Delete 77 E053 75  Home 6E E047 73  End 73 E04F 77
+        PageUp 70 E049 74  PageDown 75 E051 79  ArrowUp 6F E048 7E  ArrowDown 74 E050 7D
+        ArrowLeft 71 E04B 7B  ArrowRight 72 E04D 7C  F1 43 3B 7A  F2 44 3C 78  F3 45 3D 63  F4 46 3E 76
+        F5 47 3F 60  F6 48 40 61  F7 49 41 62  F8 4A 42 64  F9 4B 43 65  F10 4C 44 6D  F11 5F 57 67
+        F12 60 58 6F  NumLock 4D E045 47  NumPadDivide 6A E035 4B  NumPadMultiply 3F 37 43
+        NumPadSubtract 52 4A 4E  NumPadAdd 56 4E 45  NumPadEnter 68 E01C 4C  NumPadDecimal 5B 53 41
+        NumPad0 5A 52 52  NumPad1 57 4F 53  NumPad2 58 50 54  NumPad3 59 51 55  NumPad4 53 4B 56
+        NumPad5 54 4C 57  NumPad6 55 4D 58  NumPad7 4F 47 59  NumPad8 50 48 5B  NumPad9 51 49 5C
         """.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries).Chunk(4)
         .ToDictionary(f => f[0], f => new Key(Convert.ToInt32(f[1], 16), Convert.ToInt32(f[2], 16), Convert.ToInt32(f[3], 16)));
 
