@@ -9,14 +9,15 @@ public sealed partial class LocalBackend : IDisposable
 {
     private const int Tile = 128;
     private readonly IOs _os;
+    private readonly bool _owns;
     private readonly object _frameGate = new();
     private byte[]? _prev;
     private int _pw, _ph, _wx, _wy;
     private readonly HashSet<string> _keys = [];
     private readonly HashSet<int> _buttons = [];
 
-    public LocalBackend(bool ownsInput) =>
-        _os = OperatingSystem.IsWindows() ? new WinOs(ownsInput) : OperatingSystem.IsMacOS() ? new MacOs() : new X11Os();
+    public LocalBackend(bool ownsInput) => (_owns, _os) = (ownsInput,
+        OperatingSystem.IsWindows() ? new WinOs(ownsInput) : OperatingSystem.IsMacOS() ? new MacOs() : new X11Os());
 
     public List<MonitorInfo> Monitors() => _os.Monitors();
 
@@ -26,6 +27,8 @@ public sealed partial class LocalBackend : IDisposable
         lock (_frameGate)
         {
             var desk = _os.Sync();
+            // Default dışındaki masaüstünü (oturum açma / UAC) yalnız ona geçen aracı yakalar: burada kare yok, yalnız adı gider.
+            if (!_owns && !desk.Equals("Default", StringComparison.OrdinalIgnoreCase)) return new FrameResult(null, desk, default);
             var m = Pick(monitor);
             var grab = _os.Grab(m);
             var bmp = grab;
