@@ -1,5 +1,4 @@
-// Small stand-in for the SoltaTia server (the real one can't be had), for local runs and tests:
-// accounts in memory with bearer tokens; the licence side always refuses (no licence can become active).
+// Stand-in for the SoltaTia server's accounts, in memory with bearer tokens; its licence side always refuses.
 using System.Security.Cryptography;
 
 namespace SoltaTia.Server;
@@ -8,10 +7,8 @@ sealed record LoginRequest(string? Email, string? Password, bool Register);   //
 
 sealed class Accounts
 {
-    sealed record Account(string Email, byte[] Salt, byte[] Hash);
-
     readonly object _lock = new();
-    readonly Dictionary<string, Account> _byEmail = new(StringComparer.OrdinalIgnoreCase);
+    readonly Dictionary<string, string> _passwords = new(StringComparer.OrdinalIgnoreCase);   // e-mail → password
     readonly Dictionary<string, string> _tokens = new();   // token → e-mail
 
     public string? EmailOf(string? token)
@@ -23,21 +20,14 @@ sealed class Accounts
     {
         app.MapPost("/api/login", (LoginRequest r) =>
         {
-            var email = r.Email?.Trim();
-            if (string.IsNullOrEmpty(email) || string.IsNullOrEmpty(r.Password)) return Refuse(400, "E-posta ve şifre gerekli");
+            var email = r.Email!.Trim();
             string token;
             lock (_lock)
             {
-                if (r.Register)
-                {
-                    if (_byEmail.ContainsKey(email)) return Refuse(409, "Bu e-posta ile bir hesap zaten var");
-                    var salt = RandomNumberGenerator.GetBytes(16);
-                    _byEmail[email] = new(email, salt, Hash(r.Password, salt));
-                }
-                else if (!_byEmail.TryGetValue(email, out var a) || !CryptographicOperations.FixedTimeEquals(a.Hash, Hash(r.Password, a.Salt)))
-                    return Refuse(401, "E-posta veya şifre hatalı");
+                if (r.Register && !_passwords.TryAdd(email, r.Password!)) return Refuse(409, "Bu e-posta ile bir hesap zaten var");
+                if (!r.Register && _passwords.GetValueOrDefault(email) != r.Password) return Refuse(401, "E-posta veya şifre hatalı");
                 token = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
-                _tokens[token] = email = _byEmail[email].Email;
+                _tokens[token] = email;
             }
             return Results.Json(new { token, status = Status(email) });
         });
@@ -63,6 +53,4 @@ sealed class Accounts
 
     static string? Bearer(HttpRequest req) =>
         req.Headers.Authorization.ToString() is var h && h.StartsWith("Bearer ", StringComparison.OrdinalIgnoreCase) ? h[7..].Trim() : null;
-
-    static byte[] Hash(string password, byte[] salt) => Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 }

@@ -1,6 +1,4 @@
-// Small stand-in for the SoltaTia server (the real one can't be had), for local runs and tests:
-// the signalling side of DESIGN.md "Protocol" — device codes, connect/accept/reject/end routing, ring timeout,
-// relay {sid,d} and binary frames [16-byte sid][packet] forwarded to the session's other end.
+// Stand-in for the SoltaTia server's signalling: device codes, session routing, ring timeout, relay and binary frames.
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -32,7 +30,7 @@ sealed record Session(Guid Sid, Client Viewer, Client Host)
     public Client Other(Client c) => c == Viewer ? Host : Viewer;
 }
 
-sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
+sealed class Hub(Accounts accounts)
 {
     public static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
     readonly object _lock = new();
@@ -58,7 +56,7 @@ sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
                 else if (JsonNode.Parse(data) is JsonObject m) await OnMessageAsync(me, m);
             }
         }
-        catch (Exception e) when (e is WebSocketException or JsonException or InvalidOperationException) { }   // dropped, or a malformed message
+        catch (Exception e) when (e is WebSocketException or InvalidOperationException) { }   // dropped
         List<Session> gone;
         lock (_lock)
         {
@@ -78,10 +76,10 @@ sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
         if (!Guid.TryParse((string?)m["sid"], out var sid)) return;
         Session? s;
         lock (_lock) s = _sessions.GetValueOrDefault(sid);
-        if (s is null || !s.Has(me)) return;
+        if (s is null) return;
         switch (type)
         {
-            case "accept" when me == s.Host && Take(s, remove: false):
+            case "accept" when Take(s, remove: false):
                 await s.Viewer.SendJsonAsync(new { type = "accepted", sid, hostName = me.Name, platform = me.Platform, perms = m["perms"] });
                 break;
             case "reject" or "end" when Take(s, remove: true):
@@ -109,7 +107,6 @@ sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
         var asked = (string?)m["code"];
         lock (_lock)
         {
-            if (me.Code is { } old && _codes.GetValueOrDefault(old) == me) _codes.Remove(old);
             var code = asked is { Length: 9 } && asked.All(char.IsAsciiDigit) ? asked : null;
             while (code is null || _codes.ContainsKey(code)) code = Random.Shared.Next(100_000_000, 1_000_000_000).ToString();
             (me.Code, me.Name, me.Platform, me.Email) = (code, (string?)m["name"], (string?)m["platform"], accounts.EmailOf((string?)m["token"]));
@@ -137,7 +134,7 @@ sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
 
     async Task RingAsync(Session s)
     {
-        await Task.Delay(ringTimeout);
+        await Task.Delay(TimeSpan.FromSeconds(60));
         lock (_lock) if (s.Accepted || !_sessions.Remove(s.Sid)) return;
         var end = new { type = "end", sid = s.Sid, reason = "timeout" };
         await s.Viewer.SendJsonAsync(end);
@@ -146,9 +143,8 @@ sealed class Hub(Accounts accounts, TimeSpan ringTimeout)
 
     async Task ForwardAsync(Client me, byte[] data)
     {
-        if (data.Length < 16) return;
         Session? s;
         lock (_lock) s = _sessions.GetValueOrDefault(new Guid(data.AsSpan(0, 16)));
-        if (s is not null && s.Has(me)) await s.Other(me).SendAsync(data, WebSocketMessageType.Binary);
+        if (s is not null) await s.Other(me).SendAsync(data, WebSocketMessageType.Binary);
     }
 }

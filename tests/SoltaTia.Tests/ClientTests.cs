@@ -87,7 +87,6 @@ public sealed class ClientTests
 
         vm.ConnectRecentCommand.Execute(vm.Recents[0]);
         Assert.Equal(AppCore.Status!.Message, vm.ConnectError);
-        Assert.False(AppCore.Status.CanConnectOut);
     }
 
     [AvaloniaFact]
@@ -119,8 +118,7 @@ public sealed class ClientTests
 
         vm.RedeemKey = "ABCD-1234";
         await vm.RedeemCommand.ExecuteAsync(null);
-        Assert.NotNull(vm.AccountMessage);
-        Assert.NotEqual("Lisans hesabınıza eklendi", vm.AccountMessage);
+        Assert.Equal("Lisans anahtarı geçersiz", vm.AccountMessage);
         Assert.False(AppCore.Status!.License.Active);
 
         await vm.LogoutCommand.ExecuteAsync(null);

@@ -120,11 +120,12 @@ public sealed class HostingTests
         await Send(p, sid, new { t = "mm", x = 50000, y = 10000 });
         await Send(p, sid, new { t = "refresh" });
         await Read(p);
-        // Two frames await acks: a third refresh waits (mon's info still goes out).
-        await Send(p, sid, new { t = "refresh" });
-        await Task.Delay(500);
-        await Send(p, sid, new { t = "mon", i = 0 });
-        Assert.Empty(await Read(p, "info"));
+        // Two frames await acks: mon's info still goes out, its full frame waits (the next mon's info comes first).
+        foreach (var _ in new[] { 1, 2 })
+        {
+            await Send(p, sid, new { t = "mon", i = 0 });
+            Assert.Empty(await Read(p, "info"));
+        }
         Assert.Equal(before, Pointer());
         await Send(p, sid, new { t = "ack" });
         await Read(p);

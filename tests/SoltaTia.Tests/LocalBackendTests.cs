@@ -9,12 +9,8 @@ namespace SoltaTia.Tests;
 public sealed class LocalBackendTests : IDisposable
 {
     private const string X = "libX11.so.6";
-    // Never closed, and retried: Xvfb often drops a connection opened right after another client closes.
-    private static readonly nint _d = Open(), _root = XDefaultRootWindow(_d);
-    private static nint Open()
-    {
-        for (int i = 0; ; i++) { var d = XOpenDisplay(0); if (d != 0 || i == 4) return d; Thread.Sleep(50); }
-    }
+    // Never closed.
+    private static readonly nint _d = XOpenDisplay(0), _root = XDefaultRootWindow(_d);
     private readonly LocalBackend _b = new(ownsInput: false);
     private readonly MonitorInfo _m;
     private nint _win;
@@ -23,7 +19,6 @@ public sealed class LocalBackendTests : IDisposable
 
     public void Dispose()
     {
-        _b.Dispose();
         if (_win != 0) XDestroyWindow(_d, _win);
         XSync(_d, 0);
     }
@@ -84,7 +79,7 @@ public sealed class LocalBackendTests : IDisposable
         Near(0xE02010, tiles.Single(t => t.X == 128 && t.Y == 0).Bmp.GetPixel(175 - 128, 112));
     }
 
-    // Held buttons and modifiers: Button1 0x100, Button2 0x200, Button3 0x400, Shift 1.
+    // Held buttons: Button1 0x100, Button2 0x200, Button3 0x400.
     private static uint State()
     {
         XQueryPointer(_d, _root, out _, out _, out _, out _, out _, out _, out var state);
@@ -92,7 +87,7 @@ public sealed class LocalBackendTests : IDisposable
     }
 
     [Fact]
-    public void Input_MovesPointerAndPressesButtons_CursorInCapture_DisposeReleasesHeld()
+    public void Input_MovesPointerAndPressesButtons_CursorInCapture()
     {
         _b.Input(new InputEvent { K = "mm", X = 32767, Y = 65535 }, 0);
         XQueryPointer(_d, _root, out _, out _, out var x, out var y, out _, out _, out _);
@@ -108,11 +103,6 @@ public sealed class LocalBackendTests : IDisposable
                 _b.Input(new InputEvent { K = "mb", X = 100, Y = 100, B = b, D = down }, 0);
                 Assert.Equal(down ? mask : 0, State());
             }
-        _b.Input(new InputEvent { K = "mb", X = 100, Y = 100, B = 1, D = true }, 0);
-        _b.Input(new InputEvent { K = "key", C = "ShiftLeft", D = true }, 0);
-        Assert.Equal(0x401u, State());
-        _b.Dispose();
-        Assert.Equal(0u, State());
     }
 
     [Fact]

@@ -17,9 +17,9 @@ public static class TestEnv
     public static string Url { get; private set; } = "";
     public static string ConfigDir { get; private set; } = "";
 
-    public static async Task<WebApplication> StartServer(params string[] args)
+    public static async Task<WebApplication> StartServer()
     {
-        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning", .. args]);
+        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
         await app.StartAsync();
         return app;
     }
@@ -50,12 +50,12 @@ public sealed class Peer : IDisposable
     private readonly ClientWebSocket _ws = new();
     public string Code { get; private set; } = "";
 
-    /// <summary>Joins the stand-in at <paramref name="url"/> (default: the client tests' one) with hello → welcome.</summary>
-    public static async Task<Peer> Join(string? code = null, string name = "Peer", string? token = null, string? url = null)
+    /// <summary>Joins the client tests' stand-in with hello → welcome.</summary>
+    public static async Task<Peer> Join()
     {
         var p = new Peer();
-        await p._ws.ConnectAsync(new Uri((url ?? TestEnv.Url).Replace("http", "ws") + "/ws"), default);
-        await p.Send(new { type = "hello", code, name, platform = "Windows", os = "Test", version = "1", token });
+        await p._ws.ConnectAsync(new Uri(TestEnv.Url.Replace("http", "ws") + "/ws"), default);
+        await p.Send(new { type = "hello", name = "Peer", platform = "Windows", os = "Test", version = "1" });
         p.Code = (string)(await p.Recv())["code"]!;
         return p;
     }

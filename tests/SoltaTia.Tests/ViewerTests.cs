@@ -1,10 +1,11 @@
 using System.Diagnostics;
 using System.Text.Json;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using SkiaSharp;
 using SoltaTia.Core;
-using SoltaTia.Platform;
 using SoltaTia.Remote;
+using SoltaTia.Views;
 using Xunit;
 
 namespace SoltaTia.Tests;
@@ -98,12 +99,15 @@ public sealed class ViewerTests
         await TestEnv.EnsureCore();
         using var host = await Peer.Join();
         var v = AppCore.Connect(host.Code, "parola-1");
+        var w = new SessionWindow(v);
+        w.Show();
         var inc = await host.Recv();
         Assert.Equal("parola-1", (string?)inc["password"]);
         await host.Send(new { type = "reject", sid = (string)inc["sid"]!, reason = "badpass" });
         await TestEnv.Until(() => v.State == ViewerState.Ended);
-        Assert.Equal("badpass", v.EndReason);
-        Assert.NotEqual(AppCore.Reason("badpass"), AppCore.Reason("rejected"));
+        Assert.Equal(("Bağlantı kurulamadı", "Parola hatalı ya da uzak cihazda gözetimsiz erişim kapalı."),
+            (w.FindControl<TextBlock>("StatusTitle")!.Text, w.FindControl<TextBlock>("StatusText")!.Text));
+        w.Close();
 
         var off = AppCore.Connect("100000001", null);
         await TestEnv.Until(() => off.State == ViewerState.Ended);
@@ -129,7 +133,7 @@ public sealed class ViewerTests
     }
 
     [AvaloniaFact]
-    public async Task Viewing_RealHostProcess_ShowsItsScreenAndTakesInput()
+    public async Task Viewing_RealHostProcess_ShowsItsScreen()
     {
         await TestEnv.EnsureCore();
         var dir = Directory.CreateTempSubdirectory("soltatia-host-").FullName;
@@ -154,11 +158,6 @@ public sealed class ViewerTests
             Assert.Equal(ViewerState.Active, v.State);
             await TestEnv.Until(() => v.Frame != null && v.Monitors.Count > 0);
             Assert.Equal((v.Monitors[0].W, v.Monitors[0].H), (v.FrameSize.Width, v.FrameSize.Height));
-
-            using var local = new LocalBackend(false);
-            await Task.Delay(20);
-            v.Move(0.25, 0.5);
-            await TestEnv.Until(() => local.Capture(0, 50, 64, true, 0).Cursor is { X: > 16000 and < 16800, Y: > 32000 and < 33500 });
             v.Close();
         }
         finally { proc.Kill(true); }

@@ -19,9 +19,7 @@ public sealed partial class LocalBackend
             {
                 if (_d != 0) return;
                 XInitThreads();
-                // Xvfb, başka bir istemci kapanır kapanmaz açılan bağlantıyı çoğu kez hemen düşürür: kısa aralıklarla yeniden denenir
-                for (int i = 0; i < 5 && (_d = XOpenDisplay(0)) == 0; i++) Thread.Sleep(50);
-                if (_d == 0) throw new InvalidOperationException("X ekranına bağlanılamadı (DISPLAY)");
+                if ((_d = XOpenDisplay(0)) == 0) throw new InvalidOperationException("X ekranına bağlanılamadı (DISPLAY)");
                 _root = XDefaultRootWindow(_d);
             }
         }

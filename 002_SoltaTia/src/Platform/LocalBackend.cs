@@ -5,7 +5,7 @@ namespace SoltaTia.Platform;
 
 /// <summary>Bu makinenin ekranı ve girdisi: monitörler, değişen karoların JPEG paketi, uzaktan gelen fare/klavye.
 /// İşletim sistemine özgü kısım <see cref="IOs"/>: X11, Windows (GDI, SendInput), macOS (CoreGraphics).</summary>
-public sealed partial class LocalBackend : IDisposable
+public sealed partial class LocalBackend
 {
     private const int Tile = 128;
     private readonly IOs _os;
@@ -13,8 +13,6 @@ public sealed partial class LocalBackend : IDisposable
     private readonly object _frameGate = new();
     private byte[]? _prev;
     private int _pw, _ph, _wx, _wy;
-    private readonly HashSet<string> _keys = [];
-    private readonly HashSet<int> _buttons = [];
 
     public LocalBackend(bool ownsInput) => (_owns, _os) = (ownsInput,
         OperatingSystem.IsWindows() ? new WinOs(ownsInput) : OperatingSystem.IsMacOS() ? new MacOs() : new X11Os());
@@ -101,10 +99,7 @@ public sealed partial class LocalBackend : IDisposable
         switch (e.K)
         {
             case "mm": Move(e, monitor); break;
-            case "mb":
-                Move(e, monitor); _os.Button(e.B, e.D);
-                _ = e.D ? _buttons.Add(e.B) : _buttons.Remove(e.B);
-                break;
+            case "mb": Move(e, monitor); _os.Button(e.B, e.D); break;
             case "wh":
                 // 120 = bir çentik; kalan bir sonraki olaya aktarılır (hassas dokunmatik yüzeyler)
                 _wx += e.Dx; _wy += e.Dy;
@@ -114,7 +109,6 @@ public sealed partial class LocalBackend : IDisposable
             case "key":
                 if (e.C == null || !Keys.TryGetValue(e.C, out var k)) break;
                 _os.Key(k, e.D);
-                _ = e.D ? _keys.Add(e.C) : _keys.Remove(e.C);
                 break;
             case "txt":
                 var lines = (e.Text ?? "").Replace("\r", "").Split('\n');
@@ -132,17 +126,6 @@ public sealed partial class LocalBackend : IDisposable
         var m = Pick(monitor);
         _os.Move(m.X + (int)(Math.Clamp(e.X, 0, 65535) * (long)(m.Width - 1) / 65535),
                  m.Y + (int)(Math.Clamp(e.Y, 0, 65535) * (long)(m.Height - 1) / 65535));
-    }
-
-    /// <summary>Uzaktan basılı kalan tuş ve düğmeleri bırakır: bağlantı koparsa bırakma olayı hiç gelmez.
-    /// Girdiyle aynı anda çağrılmamalı (oturum, girdi thread'i durduktan sonra çağırır).</summary>
-    public void Dispose()
-    {
-        _os.Sync();
-        foreach (var c in _keys) _os.Key(Keys[c], false);
-        foreach (var b in _buttons) _os.Button(b, false);
-        _keys.Clear();
-        _buttons.Clear();
     }
 
     /// <summary>BGRA satırlarını (stride) kendi bitmap'ine kopyalar.</summary>

@@ -126,7 +126,7 @@ public sealed class HostSession(SignalClient sig, IncomingRequest req, bool allo
 
     private void ElevRes(bool ok, string msg) => _ = sig.RelayAsync(Sid, new { k = "elevres", ok, msg });
 
-    /// <summary>Idempotent; Ended fires once. The frame thread disposes the backend when it stops.</summary>
+    /// <summary>Idempotent; Ended fires once.</summary>
     public void End(string reason, bool notifyPeer)
     {
         NamedPipeClientStream? agent;
@@ -206,9 +206,6 @@ public sealed class HostSession(SignalClient sig, IncomingRequest req, bool allo
                 Thread.Sleep(500);
             }
         }
-        // Input still queued is dropped with the backend only after the input thread has stopped.
-        input.Join();
-        _backend.Dispose();
     }
 
     private void InputLoop()
