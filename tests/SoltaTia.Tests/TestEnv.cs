@@ -1,7 +1,6 @@
 using System.Net.WebSockets;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using Microsoft.AspNetCore.Builder;
 using SoltaTia.Core;
 using SoltaTia.Server;
 using Xunit;
@@ -17,20 +16,15 @@ public static class TestEnv
     public static string Url { get; private set; } = "";
     public static string ConfigDir { get; private set; } = "";
 
-    public static async Task<WebApplication> StartServer()
-    {
-        var app = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
-        await app.StartAsync();
-        return app;
-    }
-
     public static async Task EnsureCore()
     {
         if (AppCore.Signal is not { })
         {
             ConfigDir = Directory.CreateTempSubdirectory("soltatia-").FullName;
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", ConfigDir);
-            Url = (await StartServer()).Urls.Single();
+            var server = StubServer.Build(["--urls", "http://127.0.0.1:0", "--Logging:LogLevel:Default", "Warning"]);
+            await server.StartAsync();
+            Url = server.Urls.Single();
             new AppSettings { Server = Url }.Save();
             AppCore.Start();
         }

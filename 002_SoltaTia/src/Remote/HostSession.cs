@@ -154,8 +154,7 @@ public sealed class HostSession(SignalClient sig, IncomingRequest req, bool allo
     {
         try { _backend = new LocalBackend(ownsInput: false); }
         catch (Exception ex) { Log.Write("Ekran yakalama başlatılamadı: " + ex.Message); Fail(); return; }
-        var input = new Thread(InputLoop) { IsBackground = true, Name = "host-input" };
-        input.Start();
+        new Thread(InputLoop) { IsBackground = true, Name = "host-input" }.Start();
         int fails = 0;
         while (true)
         {
