@@ -22,6 +22,7 @@ public partial class SessionWindow : Window
     private ViewerSession _s;
     private string _lastClip;       // pano sonsuz döngü önleme (yereldesen)
     private bool _elevPending;      // yükseltme sonucu bekleniyor
+    private int _elevReq;           // son yükseltme talebinin sırası (eski zaman aşımı yenisini bitirmesin)
     private bool _suppressCombo;    // ComboBox değişimini sessizce uygula (eyleme geri basma)
     private long _lastBytes;
     private readonly DispatcherTimer _clipTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(1200) };
@@ -265,7 +266,7 @@ public partial class SessionWindow : Window
     private void SendElevation()
     {
         // Only one elevation request may be outstanding; the flag is cleared by ElevationResult,
-        // by the 90-second timeout, or never if the window closes first.
+        // by that request's own 90-second timeout, or never if the window closes first.
         if (_elevPending) return;
         // Credential mode needs a non-blank user name and a non-empty password; the domain may be
         // empty or null and is passed through trimmed or as null.
@@ -291,8 +292,9 @@ public partial class SessionWindow : Window
         ElevStatus.IsVisible = true;
         ElevSendBtn.IsEnabled = false;
         // Yanıt gelmezse paneli açık bırak ama talebi bitir.
+        var req = ++_elevReq;
         System.Threading.Tasks.Task.Delay(90_000).ContinueWith(_ => Dispatcher.UIThread.Post(() => {
-            if (_elevPending) { _elevPending = false; ElevSendBtn.IsEnabled = true;
+            if (_elevPending && req == _elevReq) { _elevPending = false; ElevSendBtn.IsEnabled = true;
                 ElevStatus.Text = "Yanıt alınamadı, tekrar deneyin"; }
         }));
     }

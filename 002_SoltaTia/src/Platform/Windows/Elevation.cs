@@ -240,6 +240,7 @@ public static class Elevation
                     if (session != uint.MaxValue && (!alive || session != _agentSession))
                     {
                         if (alive) { try { _agent!.Kill(); } catch { } }
+                        _agent?.Dispose();
                         _agent = LaunchAgent(session);
                         _agentSession = session;
                     }
@@ -421,7 +422,7 @@ public static class Elevation
             new Thread(() => { foreach (var job in _captureQ.GetConsumingEnumerable()) job(); })
             { IsBackground = true, Name = "capture" }.Start();
             // input ayrı thread'de: tutunan capture olsa bile fare/klavye akar.
-            new Thread(() => { foreach (var job in _inputQ.GetConsumingEnumerable()) job(); })
+            new Thread(() => { foreach (var job in _inputQ.GetConsumingEnumerable()) { try { job(); } catch (Exception e) { Log.Write("Girdi uygulanamadı: " + e.Message); } } })
             { IsBackground = true, Name = "input" }.Start();
 
             // DACL: SYSTEM tam yetki; Yöneticiler ve etkileşimli kullanıcılar yalnız okuma/yazma.
@@ -506,6 +507,7 @@ public static class Elevation
                             var pass = req.GetProperty("pass").GetString() ?? "";
                             string? domain = req.TryGetProperty("domain", out var dEl) ? dEl.GetString() : null;
 
+                            bool limited; (bool ok, string msg) res = default;
                             lock (_fails)
                             {
                                 // This drops failure timestamps older than five minutes, so the
@@ -513,20 +515,23 @@ public static class Elevation
                                 // per five minutes, counted across all connections to this agent.
                                 while (_fails.Count > 0 && DateTime.UtcNow - _fails.Peek() > TimeSpan.FromMinutes(5))
                                     _fails.Dequeue();
+                                // Checking, validating and recording under one lock makes parallel
+                                // attempts take turns, so each one sees the failures before it.
+                                // Only failures are recorded. A success does not clear earlier
+                                // failures.
+                                limited = _fails.Count >= 5;
+                                if (!limited) { res = Elevation.ValidateAdmin(user, domain, pass); if (!res.ok) _fails.Enqueue(DateTime.UtcNow); }
                             }
                             // While five recent failures are held, credentials are not checked at
                             // all, so even a correct password is refused until the oldest failure
                             // ages out.
-                            if (_fails.Count >= 5)
+                            if (limited)
                             {
                                 await WriteAsync(p, Elevation.OpElevCred,
                                     J(new { ok = false, msg = "Çok fazla hatalı deneme. 5 dakika sonra tekrar deneyin.", ticket = (string?)null }));
                                 break;
                             }
-                            var (ok, msg2) = Elevation.ValidateAdmin(user, domain, pass);
-                            // Only failures are recorded. A success does not clear earlier
-                            // failures.
-                            if (!ok) { lock (_fails) _fails.Enqueue(DateTime.UtcNow); }
+                            var (ok, msg2) = res;
                             Log.Write($"Kimlik bilgisiyle yükseltme: {(ok ? "başarılı" : "başarısız")} ({msg2})");
                             var ticket = ok ? NewTicket() : null;
                             // Elevation is per connection. The returned ticket is what lets a new
