@@ -353,8 +353,7 @@ public static class Elevation
         b[0] = fr.Packet != null ? (byte)1 : (byte)0;
         BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(1), fr.Cursor.X);
         BinaryPrimitives.WriteInt32LittleEndian(b.AsSpan(5), fr.Cursor.Y);
-        // A Visible value of null is packed as visible.
-        b[9] = fr.Cursor.Visible != false ? (byte)1 : (byte)0;
+        b[9] = fr.Cursor.Visible ? (byte)1 : (byte)0;
         // The desktop name length is stored as u16. UnpackFrame relies on this field to find where
         // the packet starts.
         BinaryPrimitives.WriteUInt16LittleEndian(b.AsSpan(10), (ushort)desk.Length);
@@ -402,7 +401,7 @@ public static class Elevation
     [SupportedOSPlatform("windows")]
     private sealed class Agent
     {
-        private int wp;
+        private readonly int _session;
         private readonly LocalBackend _backend = new(ownsInput: true);
         private readonly BlockingCollection<Action> _captureQ = new();
         private readonly BlockingCollection<Action> _inputQ = new();
@@ -414,7 +413,7 @@ public static class Elevation
         // son başarısız kimlik denemelerinin zamanları
         private readonly Queue<DateTime> _fails = new();
 
-        public Agent(int session) => wp = session;
+        public Agent(int session) => _session = session;
 
         public void Run()
         {
@@ -442,7 +441,7 @@ public static class Elevation
                     // MaxAllowedServerInstances lets a new listening instance be created while
                     // earlier connections are still being served. Each accepted pipe is handed to
                     // its own Serve task, which disposes it.
-                    var pipe = NamedPipeServerStreamAcl.Create(Elevation.AgentPipe(wp), PipeDirection.InOut,
+                    var pipe = NamedPipeServerStreamAcl.Create(Elevation.AgentPipe(_session), PipeDirection.InOut,
                         NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                         inBufferSize: 1 << 20, outBufferSize: 1 << 20, sec, HandleInheritability.None);
                     // This blocks the thread that called Run until a client connects. The loop
@@ -497,7 +496,7 @@ public static class Elevation
                     switch (msg.Value.op)
                     {
                         case Elevation.OpHello:
-                            await WriteAsync(p, Elevation.OpHello, J(new { session = wp, pid = Environment.ProcessId, user = Environment.UserName }));
+                            await WriteAsync(p, Elevation.OpHello, J(new { session = _session, pid = Environment.ProcessId, user = Environment.UserName }));
                             break;
 
                         case Elevation.OpElevCred:
@@ -545,11 +544,11 @@ public static class Elevation
                         {
                             // Onay için kullanılacak nonce'u kaydeder.
                             var req = JsonDocument.Parse(msg.Value.data).RootElement;
-                            var rn = req.GetProperty("nonce").GetString() ?? "";
+                            var nonce = req.GetProperty("nonce").GetString() ?? "";
                             // Nonces shorter than 16 characters are rejected and not stored. A
                             // null value marks the request as pending until a grant fills it in.
-                            if (rn.Length >= 16) _consents[rn] = null!;
-                            await WriteAsync(p, Elevation.OpConsentReq, J(new { ok = rn.Length >= 16 }));
+                            if (nonce.Length >= 16) _consents[nonce] = null!;
+                            await WriteAsync(p, Elevation.OpConsentReq, J(new { ok = nonce.Length >= 16 }));
                             break;
                         }
 
@@ -557,13 +556,13 @@ public static class Elevation
                         {
                             // Onay verildiyse bileti döndürür ve bu bağlantıyı yükseltir.
                             var req = JsonDocument.Parse(msg.Value.data).RootElement;
-                            var rn = req.GetProperty("nonce").GetString() ?? "";
-                            var got = _consents.TryGetValue(rn, out var t);
+                            var nonce = req.GetProperty("nonce").GetString() ?? "";
+                            var got = _consents.TryGetValue(nonce, out var t);
                             // A registered but ungranted nonce still reports ok = true with a null
                             // ticket, so callers must check the ticket rather than ok. Once the
                             // ticket is handed out the nonce is removed, so each grant elevates
                             // only one poller.
-                            if (t != null) { _consents.TryRemove(rn, out _); elevated = true; }
+                            if (t != null) { _consents.TryRemove(nonce, out _); elevated = true; }
                             await WriteAsync(p, Elevation.OpConsentPoll, J(new { ok = got, ticket = t }));
                             break;
                         }
@@ -625,12 +624,12 @@ public static class Elevation
                             var monitor = BinaryPrimitives.ReadInt32LittleEndian(cd);
                             var qual = BinaryPrimitives.ReadInt32LittleEndian(cd.AsSpan(4));
                             var maxW = BinaryPrimitives.ReadInt32LittleEndian(cd.AsSpan(8));
-                            var foru = cd[12] != 0;
+                            var force = cd[12] != 0;
                             var seq = BinaryPrimitives.ReadUInt32LittleEndian(cd.AsSpan(13));
                             // Capture runs on the single capture thread, so captures from several
                             // connections are serialized and never touch the backend at the same
                             // time.
-                            var fr = await OnThread(_captureQ, () => _backend.Capture(monitor, qual, maxW, foru, seq));
+                            var fr = await OnThread(_captureQ, () => _backend.Capture(monitor, qual, maxW, force, seq));
                             await WriteAsync(p, Elevation.OpCapture, Elevation.PackFrame(fr));
                             break;
 
