@@ -19,7 +19,7 @@ namespace SoltaTia.Views;
 public sealed class RemoteScreen : Control
 {
     private ViewerSession _s = null!;
-    private int _invalidatePending;   // ISSUE-025: coalesce to one invalidate per UI frame
+    private int _invalidatePending;   // coalesce to one invalidate per UI frame
     private Rect _dest;
     private readonly System.Collections.Generic.HashSet<string> _down = new();
     public bool Fit { get; set; } = true;
@@ -41,7 +41,7 @@ public sealed class RemoteScreen : Control
         s.CursorMoved += RequestRender;
     }
 
-    // ISSUE-025: one invalidate per UI frame, so a busy stream never
+    // One invalidate per UI frame, so a busy stream never
     // starves other controls.
     private void RequestRender()
     {
@@ -183,7 +183,7 @@ public sealed class RemoteScreen : Control
     protected override void OnLostFocus(Avalonia.Interactivity.RoutedEventArgs e)
     {
         base.OnLostFocus(e);
-        ReleaseKeys();      // ISSUE-006: a key held during focus loss would stick on the remote PC
+        ReleaseKeys();      // a key held during focus loss would stick on the remote PC
     }
 
     /// <summary>Releases every held key (called when focus is lost or the session ends).</summary>
