@@ -21,7 +21,7 @@ public partial class IncomingWindow : Window
         _r = r;
         InitializeComponent();
 
-        FromName.Text = string.IsNullOrWhiteSpace(r.FromName) ? Log.Code(r.FromCode) : r.FromName!;
+        FromName.Text = string.IsNullOrWhiteSpace(r.FromName) ? Log.Code(r.FromCode) : r.FromName;
         FromCode.Text = "SoltaTia adresi: " + Log.Code(r.FromCode);
         FromEmail.Text = r.FromEmail == null ? "Hesap: (giriş yapılmamış)" : "Hesap: " + r.FromEmail;
         if (r.FromPlatform == "macOS" && this.TryFindResource("IcApple", out var g) && g is Avalonia.Media.Geometry g2)
