@@ -69,7 +69,7 @@ public sealed class HostingTests
         }
     }
 
-    // Avalonia resets its dispatcher per test: end here so nothing reaches AppCore in between.
+    // End here so the next test starts with no host session open.
     private static async Task Bye(Peer p, Guid sid, Window banner)
     {
         await p.Send(new { type = "end", sid, reason = "closed" });

@@ -4,6 +4,8 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Themes.Fluent;
 
 [assembly: AvaloniaTestApplication(typeof(SoltaTia.Tests.TestApp))]
+// AppCore lives for the whole run, so all tests share one dispatcher: a message arriving between tests still runs.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 
 namespace SoltaTia.Tests;
 

@@ -160,6 +160,6 @@ public sealed class ViewerTests
             Assert.Equal((v.Monitors[0].W, v.Monitors[0].H), (v.FrameSize.Width, v.FrameSize.Height));
             v.Close();
         }
-        finally { proc.Kill(true); }
+        finally { proc.Kill(true); proc.WaitForExit(); }
     }
 }
