@@ -83,14 +83,18 @@ public sealed partial class LocalBackend
 
         public void Move(int x, int y)
         {
-            // Mutlak koordinatlar sanal masaüstünün (SM_X/Y/CX/CYVIRTUALSCREEN) 0..65535'i; yukarı yuvarlama, Windows'un geri
-            // çevirdiği pikseli tutturur
+            // Mutlak koordinatlar sanal masaüstünün 0..65535'i; yukarı yuvarlama, Windows'un geri çevirdiği pikseli tutturur
             static int Norm(int v, int o, int size) => (int)Math.Min(65535, ((v - o) * 65536L + size - 1) / Math.Max(1, size));
-            Mouse(Norm(x, GetSystemMetrics(76), GetSystemMetrics(78)), Norm(y, GetSystemMetrics(77), GetSystemMetrics(79)), 0, MOUSEEVENTF_ABSMOVE);
+            Mouse(Norm(x, GetSystemMetrics(SM_XVIRTUALSCREEN), GetSystemMetrics(SM_CXVIRTUALSCREEN)),
+                Norm(y, GetSystemMetrics(SM_YVIRTUALSCREEN), GetSystemMetrics(SM_CYVIRTUALSCREEN)), 0, MOUSEEVENTF_ABSMOVE);
         }
 
-        // LEFTDOWN 0x2, RIGHTDOWN 0x8, MIDDLEDOWN 0x20; her UP bayrağı DOWN'un iki katı
-        public void Button(int b, bool down) => Mouse(0, 0, 0, (b == 1 ? 0x8u : b == 2 ? 0x20u : 0x2u) << (down ? 0 : 1));
+        public void Button(int b, bool down) => Mouse(0, 0, 0, b switch
+        {
+            1 => down ? MOUSEEVENTF_RIGHTDOWN : MOUSEEVENTF_RIGHTUP,
+            2 => down ? MOUSEEVENTF_MIDDLEDOWN : MOUSEEVENTF_MIDDLEUP,
+            _ => down ? MOUSEEVENTF_LEFTDOWN : MOUSEEVENTF_LEFTUP,
+        });
 
         public void Wheel(int dx, int dy)
         {
